@@ -87,7 +87,7 @@ namespace MinoTia.WSEventing
             if (reader.IsStartElement("publisher"))
             {
                 string s = reader.GetAttribute("enable");
-                enable = Convert.ToBoolean(s == null ? "true" : s);
+                enable = System.Convert.ToBoolean(s == null ? "true" : s);
 
                 if (Enable)
                 {

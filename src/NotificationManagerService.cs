@@ -7,7 +7,6 @@ using System.Threading;
 using System.Transactions;
 using System.Xml;
 using System.Xml.XPath;
-using WSEventing.Util;
 using MinoTia.WSEventing.Adapters;
 using MinoTia.WSEventing.Common;
 using MinoTia.WSLib;
@@ -121,7 +120,7 @@ namespace MinoTia.WSEventing
                         // Subscriptions found by custom filter go only to FireSubscriptionWorker
                         // and ignore custom publishers, so a subscriber matched here and again by
                         // the common list below can receive the message twice.
-                        IList<Subscription> subscriptions = this.SqlStorage.GetCustomFilterSubscriptions(dialect.Dialect, dict, _configuration.FilePath);
+                        IList<Subscription> subscriptions = SqlStorage.GetCustomFilterSubscriptions(dialect.Dialect, dict, _configuration.FilePath);
                         foreach (Subscription sub in subscriptions)
                         {
                             FireState state = new FireState(sub, Buffer.CreateMessage(), this.Properties);

@@ -37,7 +37,7 @@ namespace MinoTia.WSEventing
         /// Rebuilds a Subscription from a stored row. For Push rows, DELIVERY_TO becomes the
         /// NotifyTo endpoint address. For any other mode it stays a plain string in DeliveryTo.
         /// </summary>
-        private static Subscription CreateSubscriptionFromDTO(Subscriptions.SUBSCRIPTIONSRow row)
+        private static Subscription CreateSubscriptionFromDTO(DTO.Subscriptions.SUBSCRIPTIONSRow row)
         {
             Identifier identifier = new Identifier(row.IDENTIFIER);
             SubscriptionManager subManager = new SubscriptionManager(new Uri(row.SUBSCRIPTION_MANAGER_ENDPOINT), identifier);
@@ -60,7 +60,7 @@ namespace MinoTia.WSEventing
             {
                 // Each filter row that has an XPath replaces Filter, so with several rows the last
                 // one wins. Each row gets its own namespace manager holding a single alias.
-                foreach (Subscriptions.SUBSCRIPTION_FILTERSRow filterRow in row.GetSUBSCRIPTION_FILTERSRows())
+                foreach (DTO.Subscriptions.SUBSCRIPTION_FILTERSRow filterRow in row.GetSUBSCRIPTION_FILTERSRows())
                 {
                     if (filterRow.FILTER_XPATH != null)
                     {
@@ -107,7 +107,7 @@ namespace MinoTia.WSEventing
 
             IList<Subscription> subscriptions = new List<Subscription>(data.SUBSCRIPTIONS.Rows.Count);
 
-            foreach (Subscriptions.SUBSCRIPTIONSRow subRow in data.SUBSCRIPTIONS.Rows)
+            foreach (DTO.Subscriptions.SUBSCRIPTIONSRow subRow in data.SUBSCRIPTIONS.Rows)
             {
                 subscriptions.Add(CreateSubscriptionFromDTO(subRow));
             }
@@ -195,19 +195,19 @@ namespace MinoTia.WSEventing
 
 
             // subscriptions
-            Subscriptions subDTO = new Subscriptions();
+            DTO.Subscriptions subDTO = new DTO.Subscriptions();
             // This query runs while the lock is held, so callers for every path wait until it
             // finishes.
             try
             {
-                subDTO = WSEventingDAL.Instance(repositoryPath).GetData<Subscriptions>();
+                subDTO = WSEventingDAL.Instance(repositoryPath).GetData<DTO.Subscriptions>();
             }
             catch (Exception exc)
             {
                 throw new FaultException(exc.Message);
             }
 
-            foreach (Subscriptions.SUBSCRIPTIONSRow subRow in subDTO.SUBSCRIPTIONS.Rows)
+            foreach (DTO.Subscriptions.SUBSCRIPTIONSRow subRow in subDTO.SUBSCRIPTIONS.Rows)
             {
                 // Only XPath subscriptions are cached. Custom-dialect subscriptions are read on
                 // demand through GetCustomFilterSubscriptions.
@@ -244,9 +244,9 @@ namespace MinoTia.WSEventing
         /// </summary>
         public static void StoreToDatabase(ResourceDescriptor rd, Subscription subscription, string repositoryPath)
         {
-            Subscriptions dto = new Subscriptions();
+            DTO.Subscriptions dto = new DTO.Subscriptions();
 
-            Subscriptions.SUBSCRIPTIONSRow subscriptionsRow = dto.SUBSCRIPTIONS.NewSUBSCRIPTIONSRow();
+            DTO.Subscriptions.SUBSCRIPTIONSRow subscriptionsRow = dto.SUBSCRIPTIONS.NewSUBSCRIPTIONSRow();
 
             subscriptionsRow.IDENTIFIER = rd.Id.ToString();
             subscriptionsRow.SUBSCRIPTION_MANAGER_ENDPOINT = subscription.Manager.EndpointAddress.Uri.ToString();
@@ -336,7 +336,7 @@ namespace MinoTia.WSEventing
 
             try
             {
-                WSEventingDAL.Instance(repositoryPath).UpdateData<Subscriptions>(dto);
+                WSEventingDAL.Instance(repositoryPath).UpdateData<DTO.Subscriptions>(dto);
             }
             catch (Exception exc)
             {
@@ -361,8 +361,8 @@ namespace MinoTia.WSEventing
         /// </summary>
         public static void DeleteFromDatabase(string identifier, string repositoryPath)
         {
-            Subscriptions dto = new Subscriptions();
-            Subscriptions.SUBSCRIPTIONSRow row = dto.SUBSCRIPTIONS.NewSUBSCRIPTIONSRow();
+            DTO.Subscriptions dto = new DTO.Subscriptions();
+            DTO.Subscriptions.SUBSCRIPTIONSRow row = dto.SUBSCRIPTIONS.NewSUBSCRIPTIONSRow();
             row.IDENTIFIER = identifier;
 
             dto.SUBSCRIPTIONS.AddSUBSCRIPTIONSRow(row);
@@ -371,7 +371,7 @@ namespace MinoTia.WSEventing
 
             try
             {
-                WSEventingDAL.Instance(repositoryPath).UpdateData<Subscriptions>(dto);
+                WSEventingDAL.Instance(repositoryPath).UpdateData<DTO.Subscriptions>(dto);
             }
             catch (Exception exc)
             {
@@ -386,8 +386,8 @@ namespace MinoTia.WSEventing
         /// </summary>
         public static void ModifyInDatabase(ResourceDescriptor rd, Subscription subscription, string repositoryPath)
         {
-            Subscriptions dto = new Subscriptions();
-            Subscriptions.SUBSCRIPTIONSRow row = dto.SUBSCRIPTIONS.NewSUBSCRIPTIONSRow();
+            DTO.Subscriptions dto = new DTO.Subscriptions();
+            DTO.Subscriptions.SUBSCRIPTIONSRow row = dto.SUBSCRIPTIONS.NewSUBSCRIPTIONSRow();
             row.IDENTIFIER = rd.Id.ToString();
             dto.SUBSCRIPTIONS.AddSUBSCRIPTIONSRow(row);
             dto.AcceptChanges();
@@ -404,7 +404,7 @@ namespace MinoTia.WSEventing
 
             if (subscription.Filter != null)
             {
-                Subscriptions.SUBSCRIPTION_FILTERSRow filter = dto.SUBSCRIPTION_FILTERS.NewSUBSCRIPTION_FILTERSRow();
+                DTO.Subscriptions.SUBSCRIPTION_FILTERSRow filter = dto.SUBSCRIPTION_FILTERS.NewSUBSCRIPTION_FILTERSRow();
                 filter.SUBSCRIPTIONSRow = row;
 
                 dto.SUBSCRIPTION_FILTERS.AddSUBSCRIPTION_FILTERSRow(filter);
@@ -421,7 +421,7 @@ namespace MinoTia.WSEventing
 
             try
             {
-                WSEventingDAL.Instance(repositoryPath).UpdateData<Subscriptions>(dto);
+                WSEventingDAL.Instance(repositoryPath).UpdateData<DTO.Subscriptions>(dto);
             }
             catch (Exception exc)
             {

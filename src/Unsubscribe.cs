@@ -7,6 +7,7 @@ namespace MinoTia.WSEventing
     using System.ServiceModel.Channels;
 
     using MinoTia.WSEventing.DTO;
+    using MinoTia.WSEventing.Common;
 
     /// <summary>
     /// Unsubscribe carries no data: the message body is only an empty Unsubscribe element.

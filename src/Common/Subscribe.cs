@@ -7,7 +7,6 @@ using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Channels;
 
 using MinoTia.WSEventing.DTO;
-using WSEventing = MinoTia.WSEventing.WSEventing;
 
 namespace MinoTia.WSEventing.Common
 {

@@ -5,6 +5,7 @@ using System.ServiceModel.Configuration;
 using System.Threading;
 using MinoTia.Security.Audit;
 using MinoTia.Security.Audit.Message;
+using AuditLevel = MinoTia.Security.Audit.AuditLevel;
 using MinoTia.WSEventing.Adapters;
 using MinoTia.WSEventing.Common;
 using System.Configuration;
@@ -341,7 +342,7 @@ namespace MinoTia.WSEventing.Notifications
             if (element.Certificate.EncodedValue != String.Empty)
             {
                 System.Security.Cryptography.X509Certificates.X509Certificate2Collection supportingCertificates = new System.Security.Cryptography.X509Certificates.X509Certificate2Collection();
-                supportingCertificates.Import(Convert.FromBase64String(element.Certificate.EncodedValue));
+                supportingCertificates.Import(System.Convert.FromBase64String(element.Certificate.EncodedValue));
                 if (supportingCertificates.Count == 0)
                 {
                     throw new InvalidOperationException("UnableToLoadCertificateIdentity");

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using System.Transactions;
 using System.Security.Principal;
-using MinoTia.WSEventing.DataAccess.Adapters;
 using MinoTia.WSEventing.Adapters;
 using System.Security.Permissions;
 

@@ -1,6 +1,4 @@
-using MinoTia.WSEventing.DataAccess;
 using MinoTia.WSEventing.Common;
-using MinoTia.WSEventing.DataAccess.Adapters;
 using System.ServiceModel;
 using System.Collections.Generic;
 using System.Transactions;
