@@ -50,7 +50,7 @@ namespace MinoTia.WSEventing
             properties.Add("topic", "FilterDialects");
             
             MemoryStorageAdapter msa = new MemoryStorageAdapter(properties, _configuration == null? null : _configuration.FilePath);            
-            return msa.Get<FilterDialect>("CustomFilterDialects");            
+            return msa.Get<FilterDialect>("FilterDialects");            
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace MinoTia.WSEventing
             // resource descriptor
             ResourceDescriptor rd = new ResourceDescriptor(id.Value, expires.Value);
             rd.Topic = request.SubscriptionTopic;
-            Subscription subscription = new Subscription(request, subscriptionManager);
+            Subscription subscription = new Subscription(request, subscriptionManager) { SubscriptionTopic = request.SubscriptionTopic };
 
             // Memory store, database and worker registration commit together; if Complete is not
             // reached, the transaction rolls back.
@@ -164,9 +164,19 @@ namespace MinoTia.WSEventing
             return Adapter.Get<Subscription>((string)Properties["topic"]);
         }
 
+        /// <summary>
+        /// Renews the expiry in memory and in the database and answers the granted expiry; an
+        /// expiry in the past fails as in Subscribe, an unknown identifier as in GetStatus.
+        /// </summary>
         public RenewResponse Renew(RenewRequest request)
         {
-            return null;
+            request.Expires.IsValidTime(true);
+            Subscription subscription = Adapter.Get<Subscription>(new ResourceDescriptor(request.Identifier.Value));
+            subscription.Expires = request.Expires.Value;
+            ModifySubscription(request.Identifier.Value.ToString(), subscription);
+            RenewResponse response = new RenewResponse();
+            response.Expires = request.Expires;
+            return response;
         }
 
         /// <summary>

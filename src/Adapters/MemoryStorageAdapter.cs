@@ -26,6 +26,14 @@ namespace MinoTia.WSEventing.Adapters
         }
 
         /// <summary>
+        /// The adapter that the service adapter behaviour builds from its parameters.
+        /// </summary>
+        public MemoryStorageAdapter(HybridDictionary properties)
+            : this(properties, null)
+        {
+        }
+
+        /// <summary>
         /// The properties give "name", "topic" and "maxsubscriptions"; the configuration path is
         /// that of the service the store belongs to.
         /// </summary>

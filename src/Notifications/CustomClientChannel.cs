@@ -61,8 +61,8 @@ namespace MinoTia.WSEventing.Notifications
         }
 
         /// <summary>
-        /// Passes the channel members to the request channel, and sends the message argument of
-        /// any other member as a request, answering its reply.
+        /// Passes the channel members to the request channel; Request, and any other member, sends
+        /// its message argument to the remote address as a request and answers the reply.
         /// </summary>
         private class RequestChannelProxy : RealProxy
         {
@@ -82,7 +82,7 @@ namespace MinoTia.WSEventing.Notifications
                 try
                 {
                     object result;
-                    if (call.MethodBase.DeclaringType.IsAssignableFrom(typeof(IRequestChannel)))
+                    if (call.MethodName != "Request" && call.MethodBase.DeclaringType.IsAssignableFrom(typeof(IRequestChannel)))
                     {
                         result = call.MethodBase.Invoke(_channel, call.Args);
                         if (call.MethodName == "Close" || call.MethodName == "Abort")
@@ -90,7 +90,10 @@ namespace MinoTia.WSEventing.Notifications
                     }
                     else
                     {
-                        Message reply = _channel.Request((Message)call.Args[0]);
+                        // addressed to the remote endpoint, as a WCF client addresses each message
+                        Message message = (Message)call.Args[0];
+                        message.Headers.To = _channel.RemoteAddress.Uri;
+                        Message reply = call.Args.Length > 1 ? _channel.Request(message, (TimeSpan)call.Args[1]) : _channel.Request(message);
                         result = ((System.Reflection.MethodInfo)call.MethodBase).ReturnType == typeof(void) ? null : reply;
                     }
                     return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);

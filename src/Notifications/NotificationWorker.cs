@@ -215,6 +215,7 @@ namespace MinoTia.WSEventing.Notifications
         public void RefreshSubscriptions()
         {
             this.StopService();
+            loadedEndpoints = false;
             this.StartService();
         }
     }
