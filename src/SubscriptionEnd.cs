@@ -109,9 +109,9 @@ namespace MinoTia.WSEventing
 
             reader.ReadStartElement("SubscriptionEnd", "http://schemas.xmlsoap.org/ws/2004/08/eventing");
             this.SubscriptionManager = new Common.SubscriptionManager(reader);
-            reader.ReadElementString("Code", "http://schemas.xmlsoap.org/ws/2004/08/eventing");
+            this.Code = (Common.SubscriptionEndCode)System.Enum.Parse(typeof(Common.SubscriptionEndCode), reader.ReadElementString("Code", "http://schemas.xmlsoap.org/ws/2004/08/eventing"));
+            this.CultureInfo = new CultureInfo(reader.GetAttribute("xml:lang"));
             reader.ReadStartElement("Reason", "http://schemas.xmlsoap.org/ws/2004/08/eventing");
-            this.CultureInfo = new CultureInfo(reader.GetAttribute("lang"));
             this.Reason = reader.ReadString();
             // Read out the end tag for <Reason>...</Reason>
             reader.ReadEndElement();

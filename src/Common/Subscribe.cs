@@ -214,8 +214,8 @@ namespace MinoTia.WSEventing.Common
             }
             else
             {
-                // Written without a prefix or explicit namespace, unlike the XPath branch.
-                writer.WriteStartElement(WSEventing.WSEvents.Filter.Element.Name);
+                // Written in the eventing namespace, as ReadXml expects it.
+                writer.WriteStartElement(WSEventing.XML_PREFIX, WSEventing.WSEvents.Filter.Element.Name, WSEventing.WSEvents.Filter.Element.NamespaceURI);
                 // The Dialect attribute is what sends ReadXml down the custom-filter branch.
                 writer.WriteAttributeString(WSEventing.WSEvents.Filter.Element.Dialect.LocalName, this.FilterDialect);
                 // An empty list still writes a Filter element, carrying only the Dialect.
