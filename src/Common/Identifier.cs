@@ -60,9 +60,13 @@ namespace MinoTia.WSEventing.Common
             return null;
         }
 
+        /// <summary>
+        /// Reads the Identifier element, or only its content where the serializer has read the
+        /// element itself.
+        /// </summary>
         public void ReadXml(XmlReader reader)
         {
-            _value = new UniqueId(reader.ReadElementContentAsString());
+            _value = new UniqueId(reader.NodeType == XmlNodeType.Element ? reader.ReadElementContentAsString() : reader.ReadContentAsString());
         }
 
         public void WriteXml(XmlWriter writer)
