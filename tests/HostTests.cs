@@ -115,5 +115,79 @@ namespace MinoTia.WSEventing.Tests
                 Assert.Contains("<Id>4</Id>", receiver.Next(30));
             }
         }
+
+        [Fact]
+        public void PullSubscriberGetsAndConfirmsItsMessages()
+        {
+            using (ServiceContext.Enter(Eventing))
+            {
+                Manager.Subscribe(new SubscribeRequest { SubscriptionTopic = "Orders", Delivery = new Delivery { DeliveryMode = Pull, DeliveryTo = "pull-test" }, Expires = new Expires(DateTime.Now.AddHours(1)) });
+            }
+            Notify(5);
+
+            SerializableDictionary<string, string> messages = null;
+            for (int i = 0; i < 20 && messages == null; i++)
+            {
+                System.Threading.Thread.Sleep(500);
+                messages = SerializableDictionary<string, string>.FromString(GetMessages("pull-test", "Orders"));
+            }
+            Assert.Contains("<Id>5</Id>", messages.Single().Value);
+            Assert.Null(GetMessages("pull-test", "Other"));
+            Assert.Null(GetMessages("unknown", "Orders"));
+
+            Soap.Post("http://127.0.0.1:8104/pull", "http://tempuri.org/IWSEventingPull/ConfirmMessage",
+                "<ConfirmMessage xmlns='http://tempuri.org/'><deliveryTo>pull-test</deliveryTo><messageId>" + messages.Single().Key + "</messageId></ConfirmMessage>");
+            Assert.Null(GetMessages("pull-test", "Orders"));
+        }
+
+        /// <summary>
+        /// The text of GetMessages over SOAP; null for a nil result.
+        /// </summary>
+        private static string GetMessages(string deliveryTo, string topic)
+        {
+            XmlDocument reply = new XmlDocument();
+            reply.LoadXml(Soap.Post("http://127.0.0.1:8104/pull", "http://tempuri.org/IWSEventingPull/GetMessages",
+                "<GetMessages xmlns='http://tempuri.org/'><deliveryTo>" + deliveryTo + "</deliveryTo><subscriptionTopic>" + topic + "</subscriptionTopic></GetMessages>"));
+            XmlElement result = (XmlElement)reply.GetElementsByTagName("GetMessagesResult")[0];
+            return result.HasAttribute("nil", "http://www.w3.org/2001/XMLSchema-instance") ? null : result.InnerText;
+        }
+
+        [Fact]
+        public void UnsubscribedSubscriberIsRemovedAndOthersStillGetPushes()
+        {
+            using (Receiver gone = new Receiver(9105).Start())
+            using (Receiver kept = new Receiver(9106).Start())
+            {
+                string id = Subscribe(gone.Address);
+                Subscribe(kept.Address);
+                Soap.Post("http://127.0.0.1:8105/subscriptions", "http://tempuri.org/ISubscriptionAdministration/Unsubscribe",
+                    "<Unsubscribe xmlns='http://tempuri.org/'><id>" + id + "</id></Unsubscribe>");
+
+                Assert.DoesNotContain(new SubscriptionAdministration().ListSubscriptions(), s => s.Manager.Identifier.Value.ToString() == id);
+                Assert.DoesNotContain(DAL.WSEventingDAL.Instance().GetData<DTO.Subscriptions>().SUBSCRIPTIONS.Rows.Cast<DTO.Subscriptions.SUBSCRIPTIONSRow>(), r => r.IDENTIFIER == id);
+                Notify(6);
+                Assert.Contains("<Id>6</Id>", kept.Next(20));
+                Assert.Null(gone.Next(3));
+            }
+        }
+
+        [Fact]
+        public void SubscribeRefusesUnsupportedModesAndPastExpiriesAndAnswersStatus()
+        {
+            using (ServiceContext.Enter(Eventing))
+            {
+                SubscribeRequest request = new SubscribeRequest { Delivery = new Delivery("urn:unsupported", new EndpointAddress("http://127.0.0.1:9107/receiver/")), Expires = new Expires(DateTime.Now.AddHours(1)) };
+                Assert.Throws<FaultException<SupportedDeliveryMode>>(() => Manager.Subscribe(request));
+                request.Delivery.DeliveryMode = Push;
+                request.Expires = new Expires(DateTime.Now.AddMinutes(-1));
+                Assert.Equal("InvalidExpirationTime", Assert.Throws<FaultException>(() => Manager.Subscribe(request)).Code.SubCode.Name);
+
+                request.Expires = new Expires(DateTime.Now.AddHours(2));
+                SubscribeResponse response = Manager.Subscribe(request);
+                Assert.Equal(Eventing, response.SubscriptionManager.EndpointAddress.Uri.OriginalString);
+                Assert.Equal(request.Expires.Value, Manager.GetStatus(new GetStatusRequest(response.SubscriptionManager.Identifier)).Expires.Value);
+                Assert.Throws<NullReferenceException>(() => Manager.GetStatus(new GetStatusRequest(new Identifier())));
+            }
+        }
     }
 }
