@@ -94,12 +94,13 @@ namespace MinoTia.WSEventing.Tests
                 + "</s:Header><s:Body>" + body + "</s:Body></s:Envelope>";
             using (WebClient client = new WebClient())
             {
+                client.Proxy = null;
                 client.Headers[HttpRequestHeader.ContentType] = "application/soap+xml; charset=utf-8";
                 try
                 {
                     return client.UploadString(address, envelope);
                 }
-                catch (WebException ex)
+                catch (WebException ex) when (ex.Response != null)
                 {
                     return new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                 }
