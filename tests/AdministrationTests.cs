@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Dispatcher;
+using MinoTia.WSEventing.Adapters;
+using MinoTia.WSEventing.Common;
+using MinoTia.WSEventing.Subscriptions;
+using MinoTia.WSLib;
+using Xunit;
+
+namespace MinoTia.WSEventing.Tests
+{
+    /// <summary>
+    /// Renew, cancel, message administration, publishers and pull receive, with the host's
+    /// services in this process.
+    /// </summary>
+    [Collection("Database")]
+    public class AdministrationTests : IClassFixture<HostFixture>
+    {
+        private static SubscriptionManagerService Manager
+        {
+            get { return CommonSubscriptionManager.Manager(Minotia.Configuration.ConfigurationManager.GetCurrentServiceConfiguration()); }
+        }
+
+        private static string Messages(string operation, string body)
+        {
+            return Soap.Post("http://127.0.0.1:8106/messages", "http://tempuri.org/IMessageAdministration/" + operation, body);
+        }
+
+        private static int StoreMessage(string deliveryTo)
+        {
+            Subscription subscription = new Subscription { Delivery = new Delivery(HostTests.Pull, null) };
+            MessageStorage message = new MessageStorage { DeliveryTo = deliveryTo, CreateTime = DateTime.Now, LastSendTime = DateTime.Now, MessageText = string.Format(SqlStorageTests.Envelope, 1) };
+            return MessageUtil.CreateMessage(message, subscription, AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+        }
+
+        [Fact]
+        public void RenewGrantsTheNewExpiryInMemoryAndDatabase()
+        {
+            using (ServiceContext.Enter(HostTests.Eventing))
+            {
+                SubscribeResponse subscribed = Manager.Subscribe(new SubscribeRequest { Delivery = new Delivery(HostTests.Pull, null) { DeliveryTo = "renew-test" }, Expires = new Expires(DateTime.Now.AddHours(1)) });
+                Identifier id = subscribed.SubscriptionManager.Identifier;
+                Expires renewed = new Expires(DateTime.Now.AddDays(3));
+
+                Assert.Equal(renewed.Value, Manager.Renew(new RenewRequest(id, new Renew(renewed))).Expires.Value);
+                Assert.Equal(renewed.Value, Manager.GetStatus(new GetStatusRequest(id)).Expires.Value);
+                DTO.Subscriptions.SUBSCRIPTIONSRow row = DAL.WSEventingDAL.Instance().GetData<DTO.Subscriptions>().SUBSCRIPTIONS.Rows
+                    .Cast<DTO.Subscriptions.SUBSCRIPTIONSRow>().Single(r => r.IDENTIFIER == id.Value.ToString());
+                Assert.Equal(renewed.Value.Date, row.EXPIRES.Date);
+
+                Assert.Throws<FaultException>(() => Manager.Renew(new RenewRequest(id, new Renew(new Expires(DateTime.Now.AddMinutes(-1))))));
+                Assert.Throws<NullReferenceException>(() => Manager.Renew(new RenewRequest(new Identifier(), new Renew(renewed))));
+            }
+        }
+
+        [Fact]
+        public void MessagesAreListedDeletedAndPurged()
+        {
+            int first = StoreMessage("admin-test");
+            int second = StoreMessage("admin-test");
+            Assert.Contains("<d4p1:MessageId>" + second + "</d4p1:MessageId>", Messages("GetAllMessages", "<GetAllMessages xmlns='http://tempuri.org/'/>"));
+
+            Messages("DeleteMessage", "<DeleteMessage xmlns='http://tempuri.org/'><messageId>" + second + "</messageId></DeleteMessage>");
+            Assert.Equal(new[] { first }, MessageUtil.GetAllMessagesToShow("admin-test").Select(m => m.MessageId));
+
+            StoreMessage("admin-test");
+            Messages("PurgeMessages", "<PurgeMessages xmlns='http://tempuri.org/'><clientEndpoint>admin-test</clientEndpoint></PurgeMessages>");
+            Assert.Null(MessageUtil.GetAllMessagesToShow("admin-test"));
+        }
+    }
+}
