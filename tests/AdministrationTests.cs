@@ -70,5 +70,29 @@ namespace MinoTia.WSEventing.Tests
             Messages("PurgeMessages", "<PurgeMessages xmlns='http://tempuri.org/'><clientEndpoint>admin-test</clientEndpoint></PurgeMessages>");
             Assert.Null(MessageUtil.GetAllMessagesToShow("admin-test"));
         }
+
+        [Fact]
+        public void CancelRemovesTheTopicsSubscriptionsAndEndsThem()
+        {
+            using (TraceLines trace = new TraceLines())
+            {
+                using (ServiceContext.Enter(HostTests.Eventing))
+                {
+                    SubscribeRequest request = new SubscribeRequest { Delivery = new Delivery(HostTests.Pull, null) { DeliveryTo = "cancel-test" }, Expires = new Expires(DateTime.Now.AddHours(1)) };
+                    request.EndTo = new EndpointAddress("http://127.0.0.1:9120/receiver/");
+                    Manager.Subscribe(request);
+                }
+                Soap.Post("http://127.0.0.1:8103/notifications", "CancelSubscription",
+                    "<CancelSubscription xmlns='http://tempuri.org/'><code>http://schemas.xmlsoap.org/ws/2004/08/eventing/SourceCanceling</code><reason>closing</reason><culturename>de-DE</culturename></CancelSubscription>");
+
+                Assert.Empty(Manager.ListSubscriptions());
+                // Mono fact c: the SubscriptionEnd send stops at the cast of the IOneWay proxy
+                for (int i = 0; i < 20 && !trace.Lines.Any(l => l.Contains("InvalidCastException") && l.Contains("CancelSubscriptionWorker")); i++)
+                {
+                    System.Threading.Thread.Sleep(250);
+                }
+                Assert.Contains(trace.Lines, l => l.Contains("InvalidCastException") && l.Contains("CancelSubscriptionWorker"));
+            }
+        }
     }
 }
