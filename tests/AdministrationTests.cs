@@ -94,5 +94,26 @@ namespace MinoTia.WSEventing.Tests
                 Assert.Contains(trace.Lines, l => l.Contains("InvalidCastException") && l.Contains("CancelSubscriptionWorker"));
             }
         }
+
+        [Fact]
+        public void ConfiguredPublisherModeIsAcceptedAndGetsTheNotification()
+        {
+            const string mode = "urn:minotia:wseventing:publisher-tester";
+            using (TraceLines trace = new TraceLines())
+            {
+                Soap.Post(HostTests.Eventing, "http://schemas.xmlsoap.org/ws/2004/08/eventing/Subscribe",
+                    "<wse:SubscribeRequest xmlns:wse='http://schemas.xmlsoap.org/ws/2004/08/eventing'><wse:Subscribe><wse:Subscribe><wse:Delivery Mode='" + mode
+                    + "'><wse:NotifyTo><a:Address>http://127.0.0.1:9121/receiver/</a:Address></wse:NotifyTo></wse:Delivery><wse:Expires>PT1H</wse:Expires></wse:Subscribe></wse:Subscribe></wse:SubscribeRequest>");
+                Assert.Contains(Manager.ListSubscriptions(), s => s.Delivery.DeliveryMode == mode);
+
+                HostTests.Notify(12);
+                for (int i = 0; i < 20 && !trace.Lines.Any(l => l.Contains("PublisherTester.OnDeliveryMessage")); i++)
+                {
+                    System.Threading.Thread.Sleep(250);
+                }
+                // Mono fact c: the PublisherTester's send stops at the cast of the IOneWay proxy
+                Assert.Contains(trace.Lines, l => l.Contains("InvalidCastException") && l.Contains("PublisherTester.OnDeliveryMessage"));
+            }
+        }
     }
 }

@@ -12,11 +12,12 @@ using System.Threading;
 namespace MinoTia.WSEventing.Tests
 {
     /// <summary>
-    /// Runs the host's Program in this process, with the host's configuration (the tests' own).
+    /// Runs the host's Program in this process, with the host's configuration (the tests' own);
+    /// one program, as the NotificationWorker of a configuration is one per process.
     /// </summary>
     public class HostFixture : IDisposable
     {
-        private Host.Program _program = new Host.Program();
+        private static Host.Program _program = new Host.Program();
 
         public HostFixture()
         {
