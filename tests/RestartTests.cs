@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using MinoTia.WSEventing.Adapters;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
@@ -66,6 +69,47 @@ namespace MinoTia.WSEventing.Tests
                     StopHost(host);
                 }
             }
+        }
+
+        [Fact]
+        public void CustomDialectSubscriptionGetsMatchingNotificationsTranslated()
+        {
+            SqlStorageTests.Sql("INSERT INTO wsev.FILTER_DIALECT (FILTER_DIALECT, CUSTOM_ACTION_ASSEMBLY, CUSTOM_ACTION) VALUES ('urn:dialect:orders', 'MinoTia.WSEventing.Tests', 'MinoTia.WSEventing.Tests.OrderTranslator');"
+                + "INSERT INTO wsev.FILTERS (FILTER_ID, FILTER_DIALECT, FILTER_XPATH, FILTER_NS, FILTER_NS_ALIAS) VALUES (801, 'urn:dialect:orders', '//o:Id', 'urn:orders', 'o'), (802, 'urn:dialect:orders', '//o:Status', 'urn:orders', 'o');");
+            StringBuilder output = new StringBuilder();
+            Process host = StartHost(output);
+            try
+            {
+                // Mono's formatter wants the Subscribe body inside an element of its own, and can't write the reply
+                Soap.Post(HostTests.Eventing, "http://schemas.xmlsoap.org/ws/2004/08/eventing/Subscribe",
+                    "<wse:SubscribeRequest xmlns:wse='http://schemas.xmlsoap.org/ws/2004/08/eventing'><wse:Subscribe><wse:Subscribe><wse:Delivery Mode='" + HostTests.Pull
+                    + "'><wse:DeliveryTo>custom-test</wse:DeliveryTo></wse:Delivery><wse:Expires>PT1H</wse:Expires>"
+                    + "<wse:Filter Dialect='urn:dialect:orders'><CustomFilter>7</CustomFilter><CustomFilter>gold</CustomFilter></wse:Filter></wse:Subscribe></wse:Subscribe></wse:SubscribeRequest>",
+                    "<SubscriptionTopic xmlns='http://www.MinoTia.net/schemas/sb/2004/08/servicebus'>Orders</SubscriptionTopic>");
+                Soap.Post(HostTests.Dispatcher, "urn:orders/Created", "<Order xmlns='urn:orders'><Id>8</Id><Status>gold</Status></Order>");
+                Soap.Post(HostTests.Dispatcher, "urn:orders/Created", "<Order xmlns='urn:orders'><Id>7</Id><Status>gold</Status></Order>");
+                Thread.Sleep(2000);
+
+                List<PersistedMessage> stored = MessageUtil.GetAllMessagesToShow("custom-test");
+                Assert.True(stored != null, output.ToString());
+                Assert.Contains("<Status>gold for custom-test</Status>", stored.Single().Message);
+                Assert.Contains("<Id>7</Id>", stored.Single().Message);
+            }
+            finally
+            {
+                StopHost(host);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The custom action of the test dialect: marks the status with the delivery address.
+    /// </summary>
+    public class OrderTranslator
+    {
+        public string Translate(string text, string endpoint)
+        {
+            return text.Replace("<Status>gold</Status>", "<Status>gold for " + endpoint + "</Status>");
         }
     }
 }

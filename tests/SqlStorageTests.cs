@@ -21,7 +21,7 @@ namespace MinoTia.WSEventing.Tests
             get { return AppDomain.CurrentDomain.SetupInformation.ConfigurationFile; }
         }
 
-        private static void Sql(string sql)
+        internal static void Sql(string sql)
         {
             string connectionString = MessageUtil.GetConnectionString(AppDomain.CurrentDomain.BaseDirectory, "1", "DBRepository");
             using (SqlConnection cn = new SqlConnection(connectionString))
