@@ -115,5 +115,33 @@ namespace MinoTia.WSEventing.Tests
                 Assert.Contains(trace.Lines, l => l.Contains("InvalidCastException") && l.Contains("PublisherTester.OnDeliveryMessage"));
             }
         }
+
+        [Fact]
+        public void PullReceiveForwardsPulledMessagesAndConfirmsThem()
+        {
+            using (ServiceContext.Enter(HostTests.Eventing))
+            {
+                Manager.Subscribe(new SubscribeRequest { SubscriptionTopic = "Orders", Delivery = new Delivery(HostTests.Pull, null) { DeliveryTo = "pull-receive" }, Expires = new Expires(DateTime.Now.AddHours(1)) });
+            }
+            HostTests.Notify(9);
+            using (Receiver local = new Receiver(9000).Start())
+            {
+                PullReceiveWorker worker = new PullReceiveWorker("pull-receive", "Orders", "local", "pull");
+                worker.Open();
+                try
+                {
+                    Assert.Contains("<Id>9</Id>", local.Next(20));
+                    for (int i = 0; i < 20 && MessageUtil.GetAllMessagesToShow("pull-receive") != null; i++)
+                    {
+                        System.Threading.Thread.Sleep(250);
+                    }
+                    Assert.Null(MessageUtil.GetAllMessagesToShow("pull-receive"));
+                }
+                finally
+                {
+                    worker.Close();
+                }
+            }
+        }
     }
 }
