@@ -1,13 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
-using System.ServiceModel.Channels;
-using System.ServiceModel.Dispatcher;
 using MinoTia.WSEventing.Adapters;
 using MinoTia.WSEventing.Common;
 using MinoTia.WSEventing.Subscriptions;
-using MinoTia.WSLib;
 using Xunit;
 
 namespace MinoTia.WSEventing.Tests

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
-using System.ServiceModel.Dispatcher;
 using System.Xml;
 using MinoTia.WSEventing.Adapters;
 using MinoTia.WSEventing.Common;

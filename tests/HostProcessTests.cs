@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using MinoTia.WSEventing.Adapters;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
+using System.Linq;
 using System.Text;
 using System.Threading;
+using MinoTia.WSEventing.Adapters;
 using Xunit;
 
 namespace MinoTia.WSEventing.Tests
@@ -15,7 +14,7 @@ namespace MinoTia.WSEventing.Tests
     /// The host as the program runs it: its own process, started and stopped.
     /// </summary>
     [Collection("Database")]
-    public class RestartTests
+    public class HostProcessTests
     {
         private static Process StartHost(StringBuilder output)
         {
