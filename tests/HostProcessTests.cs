@@ -87,9 +87,12 @@ namespace MinoTia.WSEventing.Tests
                     "<SubscriptionTopic xmlns='http://www.MinoTia.net/schemas/sb/2004/08/servicebus'>Orders</SubscriptionTopic>");
                 Soap.Post(HostTests.Dispatcher, "urn:orders/Created", "<Order xmlns='urn:orders'><Id>8</Id><Status>gold</Status></Order>");
                 Soap.Post(HostTests.Dispatcher, "urn:orders/Created", "<Order xmlns='urn:orders'><Id>7</Id><Status>gold</Status></Order>");
-                Thread.Sleep(2000);
-
-                List<PersistedMessage> stored = MessageUtil.GetAllMessagesToShow("custom-test");
+                List<PersistedMessage> stored = null;
+                for (int i = 0; i < 40 && stored == null; i++)
+                {
+                    Thread.Sleep(250);
+                    stored = MessageUtil.GetAllMessagesToShow("custom-test");
+                }
                 Assert.True(stored != null, output.ToString());
                 Assert.Contains("<Status>gold for custom-test</Status>", stored.Single().Message);
                 Assert.Contains("<Id>7</Id>", stored.Single().Message);
