@@ -15,11 +15,6 @@ namespace MinoTia.WSEventing.Tests
     [Collection("Database")]
     public class AdministrationTests : IClassFixture<HostFixture>
     {
-        private static SubscriptionManagerService Manager
-        {
-            get { return CommonSubscriptionManager.Manager(Minotia.Configuration.ConfigurationManager.GetCurrentServiceConfiguration()); }
-        }
-
         private static string Messages(string operation, string body)
         {
             return Soap.Post("http://127.0.0.1:8106/messages", "http://tempuri.org/IMessageAdministration/" + operation, body);
@@ -37,18 +32,18 @@ namespace MinoTia.WSEventing.Tests
         {
             using (ServiceContext.Enter(HostTests.Eventing))
             {
-                SubscribeResponse subscribed = Manager.Subscribe(new SubscribeRequest { Delivery = new Delivery(HostTests.Pull, null) { DeliveryTo = "renew-test" }, Expires = new Expires(DateTime.Now.AddHours(1)) });
+                SubscribeResponse subscribed = HostTests.Manager.Subscribe(new SubscribeRequest { Delivery = new Delivery(HostTests.Pull, null) { DeliveryTo = "renew-test" }, Expires = new Expires(DateTime.Now.AddHours(1)) });
                 Identifier id = subscribed.SubscriptionManager.Identifier;
                 Expires renewed = new Expires(DateTime.Now.AddDays(3));
 
-                Assert.Equal(renewed.Value, Manager.Renew(new RenewRequest(id, new Renew(renewed))).Expires.Value);
-                Assert.Equal(renewed.Value, Manager.GetStatus(new GetStatusRequest(id)).Expires.Value);
+                Assert.Equal(renewed.Value, HostTests.Manager.Renew(new RenewRequest(id, new Renew(renewed))).Expires.Value);
+                Assert.Equal(renewed.Value, HostTests.Manager.GetStatus(new GetStatusRequest(id)).Expires.Value);
                 DTO.Subscriptions.SUBSCRIPTIONSRow row = DAL.WSEventingDAL.Instance().GetData<DTO.Subscriptions>().SUBSCRIPTIONS.Rows
                     .Cast<DTO.Subscriptions.SUBSCRIPTIONSRow>().Single(r => r.IDENTIFIER == id.Value.ToString());
                 Assert.Equal(renewed.Value.Date, row.EXPIRES.Date);
 
-                Assert.Throws<FaultException>(() => Manager.Renew(new RenewRequest(id, new Renew(new Expires(DateTime.Now.AddMinutes(-1))))));
-                Assert.Throws<NullReferenceException>(() => Manager.Renew(new RenewRequest(new Identifier(), new Renew(renewed))));
+                Assert.Throws<FaultException>(() => HostTests.Manager.Renew(new RenewRequest(id, new Renew(new Expires(DateTime.Now.AddMinutes(-1))))));
+                Assert.Throws<NullReferenceException>(() => HostTests.Manager.Renew(new RenewRequest(new Identifier(), new Renew(renewed))));
             }
         }
 
@@ -76,12 +71,12 @@ namespace MinoTia.WSEventing.Tests
                 {
                     SubscribeRequest request = new SubscribeRequest { Delivery = new Delivery(HostTests.Pull, null) { DeliveryTo = "cancel-test" }, Expires = new Expires(DateTime.Now.AddHours(1)) };
                     request.EndTo = new EndpointAddress("http://127.0.0.1:9120/receiver/");
-                    Manager.Subscribe(request);
+                    HostTests.Manager.Subscribe(request);
                 }
                 Soap.Post("http://127.0.0.1:8103/notifications", "CancelSubscription",
                     "<CancelSubscription xmlns='http://tempuri.org/'><code>http://schemas.xmlsoap.org/ws/2004/08/eventing/SourceCanceling</code><reason>closing</reason><culturename>de-DE</culturename></CancelSubscription>");
 
-                Assert.Empty(Manager.ListSubscriptions());
+                Assert.Empty(HostTests.Manager.ListSubscriptions());
                 // Mono fact c: the SubscriptionEnd send stops at the cast of the IOneWay proxy
                 for (int i = 0; i < 20 && !trace.Lines.Any(l => l.Contains("InvalidCastException") && l.Contains("CancelSubscriptionWorker")); i++)
                 {
@@ -100,7 +95,7 @@ namespace MinoTia.WSEventing.Tests
                 Soap.Post(HostTests.Eventing, "http://schemas.xmlsoap.org/ws/2004/08/eventing/Subscribe",
                     "<wse:SubscribeRequest xmlns:wse='http://schemas.xmlsoap.org/ws/2004/08/eventing'><wse:Subscribe><wse:Subscribe><wse:Delivery Mode='" + mode
                     + "'><wse:NotifyTo><a:Address>http://127.0.0.1:9121/receiver/</a:Address></wse:NotifyTo></wse:Delivery><wse:Expires>PT1H</wse:Expires></wse:Subscribe></wse:Subscribe></wse:SubscribeRequest>");
-                Assert.Contains(Manager.ListSubscriptions(), s => s.Delivery.DeliveryMode == mode);
+                Assert.Contains(HostTests.Manager.ListSubscriptions(), s => s.Delivery.DeliveryMode == mode);
 
                 HostTests.Notify(12);
                 for (int i = 0; i < 20 && !trace.Lines.Any(l => l.Contains("PublisherTester.OnDeliveryMessage")); i++)
@@ -117,7 +112,7 @@ namespace MinoTia.WSEventing.Tests
         {
             using (ServiceContext.Enter(HostTests.Eventing))
             {
-                Manager.Subscribe(new SubscribeRequest { SubscriptionTopic = "Orders", Delivery = new Delivery(HostTests.Pull, null) { DeliveryTo = "pull-receive" }, Expires = new Expires(DateTime.Now.AddHours(1)) });
+                HostTests.Manager.Subscribe(new SubscribeRequest { SubscriptionTopic = "Orders", Delivery = new Delivery(HostTests.Pull, null) { DeliveryTo = "pull-receive" }, Expires = new Expires(DateTime.Now.AddHours(1)) });
             }
             HostTests.Notify(9);
             using (Receiver local = new Receiver(9000).Start())

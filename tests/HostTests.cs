@@ -41,7 +41,7 @@ namespace MinoTia.WSEventing.Tests
             }
         }
 
-        private static SubscriptionManagerService Manager
+        internal static SubscriptionManagerService Manager
         {
             get { return CommonSubscriptionManager.Manager(Minotia.Configuration.ConfigurationManager.GetCurrentServiceConfiguration()); }
         }
