@@ -271,17 +271,18 @@ namespace MinoTia.WSEventing
                 // scheme, for example "ep" + "http" gives "ephttp".
                 string epnameex = epname + ep.Uri.Scheme;
 
-                // The channel is cast to IOutputChannel, so IOneWay must produce a channel that
-                // implements it.
-                using (ChannelFactory<IOneWay> factory = new ChannelFactory<IOneWay>(epnameex, ep))
+                // IOneWay is a request channel; the factory reads the endpoint from the service's
+                // configuration file.
+                using (ChannelFactory<IOneWay> factory = new Notifications.CustomClientChannel<IOneWay>(epnameex, ep, _configuration.FilePath))
                 {
                     System.ServiceModel.Channels.Message msg = System.ServiceModel.Channels.Message.CreateMessage(
                         MessageVersion.Soap12WSAddressing10,
                         "http://schemas.xmlsoap.org/ws/2004/08/eventing/SubscriptionEnd",
                         obj.SubscriptionEnd);
 
-                    IOutputChannel Channel = (IOutputChannel)factory.CreateChannel();
-                    Channel.Send(msg);
+                    IRequestChannel Channel = factory.CreateChannel();
+                    Channel.Open();
+                    Channel.Request(msg);
                     ((ICommunicationObject)Channel).Close();
                 }
             }

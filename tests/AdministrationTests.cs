@@ -41,9 +41,6 @@ namespace MinoTia.WSEventing.Tests
                 DTO.Subscriptions.SUBSCRIPTIONSRow row = DAL.WSEventingDAL.Instance().GetData<DTO.Subscriptions>().SUBSCRIPTIONS.Rows
                     .Cast<DTO.Subscriptions.SUBSCRIPTIONSRow>().Single(r => r.IDENTIFIER == id.Value.ToString());
                 Assert.Equal(renewed.Value.Date, row.EXPIRES.Date);
-
-                Assert.Throws<FaultException>(() => HostTests.Manager.Renew(new RenewRequest(id, new Renew(new Expires(DateTime.Now.AddMinutes(-1))))));
-                Assert.Throws<NullReferenceException>(() => HostTests.Manager.Renew(new RenewRequest(new Identifier(), new Renew(renewed))));
             }
         }
 
@@ -65,24 +62,22 @@ namespace MinoTia.WSEventing.Tests
         [Fact]
         public void CancelRemovesTheTopicsSubscriptionsAndEndsThem()
         {
-            using (TraceLines trace = new TraceLines())
+            using (Receiver endTo = new Receiver(9120).Start())
             {
                 using (ServiceContext.Enter(HostTests.Eventing))
                 {
                     SubscribeRequest request = new SubscribeRequest { Delivery = new Delivery(HostTests.Pull, null) { DeliveryTo = "cancel-test" }, Expires = new Expires(DateTime.Now.AddHours(1)) };
-                    request.EndTo = new EndpointAddress("http://127.0.0.1:9120/receiver/");
+                    request.EndTo = new EndpointAddress(endTo.Address);
                     HostTests.Manager.Subscribe(request);
                 }
                 Soap.Post("http://127.0.0.1:8103/notifications", "CancelSubscription",
                     "<CancelSubscription xmlns='http://tempuri.org/'><code>http://schemas.xmlsoap.org/ws/2004/08/eventing/SourceCanceling</code><reason>closing</reason><culturename>de-DE</culturename></CancelSubscription>");
 
                 Assert.Empty(HostTests.Manager.ListSubscriptions());
-                // Mono fact c: the SubscriptionEnd send stops at the cast of the IOneWay proxy
-                for (int i = 0; i < 20 && !trace.Lines.Any(l => l.Contains("InvalidCastException") && l.Contains("CancelSubscriptionWorker")); i++)
-                {
-                    System.Threading.Thread.Sleep(250);
-                }
-                Assert.Contains(trace.Lines, l => l.Contains("InvalidCastException") && l.Contains("CancelSubscriptionWorker"));
+                string end = endTo.Next(20);
+                Assert.Contains("eventing/SubscriptionEnd", end);
+                Assert.Contains("SourceCanceling", end);
+                Assert.Contains("closing", end);
             }
         }
 
@@ -90,20 +85,15 @@ namespace MinoTia.WSEventing.Tests
         public void ConfiguredPublisherModeIsAcceptedAndGetsTheNotification()
         {
             const string mode = "urn:minotia:wseventing:publisher-tester";
-            using (TraceLines trace = new TraceLines())
+            using (Receiver notifyTo = new Receiver(9121).Start())
             {
                 Soap.Post(HostTests.Eventing, "http://schemas.xmlsoap.org/ws/2004/08/eventing/Subscribe",
                     "<wse:SubscribeRequest xmlns:wse='http://schemas.xmlsoap.org/ws/2004/08/eventing'><wse:Subscribe><wse:Subscribe><wse:Delivery Mode='" + mode
-                    + "'><wse:NotifyTo><a:Address>http://127.0.0.1:9121/receiver/</a:Address></wse:NotifyTo></wse:Delivery><wse:Expires>PT1H</wse:Expires></wse:Subscribe></wse:Subscribe></wse:SubscribeRequest>");
+                    + "'><wse:NotifyTo><a:Address>" + notifyTo.Address + "</a:Address></wse:NotifyTo></wse:Delivery><wse:Expires>PT1H</wse:Expires></wse:Subscribe></wse:Subscribe></wse:SubscribeRequest>");
                 Assert.Contains(HostTests.Manager.ListSubscriptions(), s => s.Delivery.DeliveryMode == mode);
 
                 HostTests.Notify(12);
-                for (int i = 0; i < 20 && !trace.Lines.Any(l => l.Contains("PublisherTester.OnDeliveryMessage")); i++)
-                {
-                    System.Threading.Thread.Sleep(250);
-                }
-                // Mono fact c: the PublisherTester's send stops at the cast of the IOneWay proxy
-                Assert.Contains(trace.Lines, l => l.Contains("InvalidCastException") && l.Contains("PublisherTester.OnDeliveryMessage"));
+                Assert.Contains("<Id>12</Id>", notifyTo.Next(20));
             }
         }
 

@@ -24,14 +24,15 @@ namespace MinoTia.WSEventing.Adapters
             {
                 var endpointAddress = subscription.Delivery.NotifyTo;
                 using (var channelFactory = new
-                    System.ServiceModel.ChannelFactory<WSEventing.IOneWay>(
+                    Notifications.CustomClientChannel<WSEventing.IOneWay>(
                     endpointAddress.Uri.Scheme,
-                    endpointAddress))
+                    endpointAddress, AppDomain.CurrentDomain.SetupInformation.ConfigurationFile))
                 {
-                    IOutputChannel outputChannel =
-                        (IOutputChannel)channelFactory.CreateChannel();
+                    IRequestChannel outputChannel =
+                        channelFactory.CreateChannel();
 
-                    outputChannel.Send(message);
+                    outputChannel.Open();
+                    outputChannel.Request(message);
                     outputChannel.Close();
                 }
             }

@@ -90,9 +90,11 @@ namespace MinoTia.WSEventing.Notifications
                     }
                     else
                     {
-                        // addressed to the remote endpoint, as a WCF client addresses each message
+                        // addressed to the remote endpoint, as a WCF client addresses each message;
+                        // the HTTP headers of a received message stay with the request it came in
                         Message message = (Message)call.Args[0];
                         message.Headers.To = _channel.RemoteAddress.Uri;
+                        message.Properties.Remove(HttpRequestMessageProperty.Name);
                         Message reply = call.Args.Length > 1 ? _channel.Request(message, (TimeSpan)call.Args[1]) : _channel.Request(message);
                         result = ((System.Reflection.MethodInfo)call.MethodBase).ReturnType == typeof(void) ? null : reply;
                     }
