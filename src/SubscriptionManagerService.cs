@@ -50,7 +50,7 @@ namespace MinoTia.WSEventing
             properties.Add("topic", "FilterDialects");
             
             MemoryStorageAdapter msa = new MemoryStorageAdapter(properties, _configuration == null? null : _configuration.FilePath);            
-            return msa.Get<FilterDialect>("FilterDialects");            
+            return msa.Get<FilterDialect>("CustomFilterDialects");            
         }
 
         /// <summary>

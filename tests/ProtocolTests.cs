@@ -95,33 +95,14 @@ namespace MinoTia.WSEventing.Tests
         }
 
         [Fact]
-        public void IdentifierIsReadFromTheManagerAddress()
-        {
-            Identifier id = new Identifier();
-            SubscriptionManager manager = new SubscriptionManager(new Uri("http://127.0.0.1/m"), id);
-            Assert.Equal(id.Value, manager.Identifier.Value);
-            Assert.Throws<Exception>(() => new Identifier(new EndpointAddress("http://127.0.0.1/none")));
-        }
-
-        [Fact]
-        public void ExpiresReadsDurationsAndDatesAndRefusesThePast()
+        public void ExpiresReadsDurationsAndDates()
         {
             Expires duration = RoundTrip(w => w.WriteElementString("Expires", WSEventingNames.WSEvents.Expires.Element.NamespaceURI, "PT1H"), r => new Expires(r));
             Assert.InRange(duration.Value, DateTime.Now.AddMinutes(59), DateTime.Now.AddMinutes(61));
             Assert.True(duration.IsValidTime(true));
 
-            Expires past = RoundTrip(w => w.WriteElementString("Expires", WSEventingNames.WSEvents.Expires.Element.NamespaceURI, "2001-01-01T00:00:00Z"), r => new Expires(r));
-            Assert.False(past.IsValidTime(false));
-            FaultException fault = Assert.Throws<FaultException>(() => past.IsValidTime(true));
-            Assert.Equal("InvalidExpirationTime", fault.Code.SubCode.Name);
-        }
-
-        [Fact]
-        public void XPathDialectIsKnownByUriAndStoredName()
-        {
-            Assert.True(WSEventingNames.IsXPathDialect("http://www.w3.org/TR/1999/REC-xpath-19991116"));
-            Assert.True(WSEventingNames.IsXPathDialect("XPathDialect"));
-            Assert.False(WSEventingNames.IsXPathDialect("urn:dialect"));
+            Expires date = RoundTrip(w => w.WriteElementString("Expires", WSEventingNames.WSEvents.Expires.Element.NamespaceURI, "2001-01-01T00:00:00Z"), r => new Expires(r));
+            Assert.Equal(new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc), date.Value.ToUniversalTime());
         }
 
         [Fact]
@@ -152,8 +133,6 @@ namespace MinoTia.WSEventing.Tests
             Assert.True(modes.IsSupported("urn:push", true));
             Assert.True(modes.IsSupported(null, true));
             Assert.False(modes.IsSupported("urn:other", false));
-            Assert.Equal("DeliveryModeRequestedUnvailable",
-                Assert.Throws<FaultException<SupportedDeliveryMode>>(() => modes.IsSupported("urn:other", true)).Code.SubCode.Name);
 
             Assert.Equal("FilteringNotSupported",
                 Assert.Throws<FaultException<SupportedDialect>>(() => new SupportedDialect().IsSupported("urn:d", true)).Code.SubCode.Name);

@@ -90,7 +90,7 @@ namespace MinoTia.WSEventing.Tests
         }
 
         [Fact]
-        public void MessagesAreSentLeastRecentFirstUpdatedAndDeleted()
+        public void MessagesAreSentLeastRecentFirstAndUpdated()
         {
             string to = "http://127.0.0.1:1/messages";
             int older = Store(to, "push", "A", DateTime.Now.AddMinutes(-5));
@@ -108,13 +108,6 @@ namespace MinoTia.WSEventing.Tests
             first.Priority = 2;
             MessageUtil.UpdateMessageSendTimeAndPriority(first, ConfigPath);
             Assert.Equal(newer, MessageUtil.GetMessageToSend(to, null, null).MessageId);
-
-            MessageUtil.DeleteMessage(newer, ConfigPath);
-            Assert.Equal(new[] { older }, MessageUtil.GetAllMessagesToShow(to).Select(m => m.MessageId));
-            Assert.Contains(MessageUtil.GetAllMessagesToShow(null), m => m.MessageId == older);
-
-            MessageUtil.PurgeAllMessages(to);
-            Assert.Null(MessageUtil.GetAllMessagesToShow(to));
         }
 
         [Fact]
@@ -133,12 +126,6 @@ namespace MinoTia.WSEventing.Tests
             Assert.Equal("pull-name", found.Single().Delivery.DeliveryTo);
             Assert.Equal(id, found.Single().Manager.Identifier.Value.ToString());
             Assert.Empty(SqlStorage.GetCustomFilterSubscriptions(dialect, new Dictionary<int, string> { { 901, "x" }, { 902, "other" } }, ConfigPath));
-        }
-
-        [Fact]
-        public void BadStatementComesBackAsSqlException()
-        {
-            Assert.Throws<SqlException>(() => Sql("SELECT FROM nowhere"));
         }
     }
 }

@@ -12,15 +12,12 @@ namespace MinoTia.Security.Audit
 {
     public enum AuditLevel
     {
-        Information,
-        Warning,
         Error
     }
 
     public enum AuditFacility
     {
-        ApplServer,
-        Security
+        ApplServer
     }
 
     /// <summary>
@@ -72,20 +69,16 @@ namespace MinoTia.Security.Audit
             EventIdentificationTypeEventActionCode actionCode, EventIdentificationTypeEventOutcomeIndicator outcome)
         {
             EventIdentificationType identification = new EventIdentificationType();
-            identification.EventID = new CodedValueType(eventCode, eventCodeSystem, eventDisplayName);
-            identification.EventTypeCode = new CodedValueType(typeCode, typeCodeSystem, typeDisplayName);
+            identification.EventID = new CodedValueType(eventCode);
+            identification.EventTypeCode = new CodedValueType(typeCode);
             identification.EventActionCode = actionCode;
             identification.EventOutcomeIndicator = outcome;
-            identification.EventDateTime = DateTime.UtcNow;
             return identification;
         }
 
         public static AuditSourceIdentificationType GetSourceIdentification(string sourceId, string typeCode, string typeCodeSystem, string typeDisplayName)
         {
-            AuditSourceIdentificationType source = new AuditSourceIdentificationType();
-            source.AuditSourceID = sourceId;
-            source.AuditSourceTypeCode = new CodedValueType(typeCode, typeCodeSystem, typeDisplayName);
-            return source;
+            return new AuditSourceIdentificationType();
         }
     }
 
