@@ -40,9 +40,11 @@ namespace MinoTia.WSEventing
         public void ReadXml(System.Xml.XmlReader reader)
         {
             // The element must have nothing between its start and end tags; any child content
-            // makes ReadEndElement throw.
+            // makes ReadEndElement throw. An empty element, as WriteXml writes it, has no end tag.
+            bool isEmpty = reader.IsEmptyElement;
             reader.ReadStartElement(WSEventing.WSEvents.GetStatus.Element.Name, WSEventing.WSEvents.GetStatus.Element.NamespaceURI);
-            reader.ReadEndElement();
+            if (!isEmpty)
+                reader.ReadEndElement();
         }
 
         public void WriteXml(System.Xml.XmlWriter writer)

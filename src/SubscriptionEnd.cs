@@ -143,9 +143,9 @@ namespace MinoTia.WSEventing
             if (this.Reason != null)
             {
                 writer.WriteStartElement("wse", "Reason", "http://schemas.xmlsoap.org/ws/2004/08/eventing");
-                // CultureInfo must be set whenever Reason is, because the parameterless
-                // constructor leaves it null.
-                writer.WriteAttributeString("xml", "lang", "http://www.w3.org/XML/1998/namespace", CultureInfo.Name);
+                // The parameterless constructor leaves CultureInfo null; the current culture
+                // stands in for it, as in the other constructors.
+                writer.WriteAttributeString("xml", "lang", "http://www.w3.org/XML/1998/namespace", (CultureInfo ?? CultureInfo.CurrentCulture).Name);
                 writer.WriteString(this.Reason);
                 writer.WriteEndElement();
             }

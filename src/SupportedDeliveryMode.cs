@@ -42,7 +42,7 @@ namespace MinoTia.WSEventing
             if (throwex)
                 throw new FaultException<SupportedDeliveryMode>(this, 
                     new FaultReason("The requested delivery mode is not supported."), 
-                    FaultCode.CreateSenderFaultCode("DeliveryModeRequestedUnvailable", 
+                    FaultCode.CreateSenderFaultCode("DeliveryModeRequestedUnavailable", 
                         "http://schemas.xmlsoap.org/ws/2004/08/eventing"));
             return false; //會是空字串會來這
         }
@@ -56,14 +56,12 @@ namespace MinoTia.WSEventing
         public void ReadXml(XmlReader reader)
         {
             reader.ReadStartElement("SupportedDeliveryMode", "http://schemas.xmlsoap.org/ws/2004/08/eventing");
-            // The loop expects only text content and stops at the first end element.
-            // ReadContentAsString does not read child Mode elements, so it cannot consume the Mode
-            // elements that WriteXml writes.
+            // Reads each Mode element that WriteXml writes and stops at the first end element.
             while (reader.NodeType != XmlNodeType.EndElement)
             {
                 // Modes must be non-null here; the parameterless constructor guarantees it, but
                 // the list constructor can be given null.
-                Modes.Add(reader.ReadContentAsString());
+                Modes.Add(reader.ReadElementString("Mode"));
                 reader.MoveToContent();
             }
             reader.ReadEndElement();

@@ -176,7 +176,7 @@ namespace MinoTia.WSEventing.Tests
             using (ServiceContext.Enter(Eventing))
             {
                 SubscribeRequest request = new SubscribeRequest { Delivery = new Delivery("urn:unsupported", new EndpointAddress("http://127.0.0.1:9107/receiver/")), Expires = new Expires(DateTime.Now.AddHours(1)) };
-                Assert.Equal("DeliveryModeRequestedUnvailable", Assert.Throws<FaultException<SupportedDeliveryMode>>(() => Manager.Subscribe(request)).Code.SubCode.Name);
+                Assert.Equal("DeliveryModeRequestedUnavailable", Assert.Throws<FaultException<SupportedDeliveryMode>>(() => Manager.Subscribe(request)).Code.SubCode.Name);
                 request.Delivery.DeliveryMode = Push;
                 request.Expires = new Expires(DateTime.Now.AddMinutes(-1));
                 Assert.Equal("InvalidExpirationTime", Assert.Throws<FaultException>(() => Manager.Subscribe(request)).Code.SubCode.Name);

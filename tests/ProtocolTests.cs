@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using System.Threading.Tasks;
 using System.Xml;
 using MinoTia.WSEventing.Adapters;
 using MinoTia.WSEventing.Common;
@@ -22,9 +23,19 @@ namespace MinoTia.WSEventing.Tests
             {
                 write(writer);
             }
-            XmlReader reader = XmlReader.Create(new StringReader(text.ToString()));
+            return Read(text.ToString(), read);
+        }
+
+        /// <summary>
+        /// Reads the XML text; a read that doesn't end fails the test.
+        /// </summary>
+        private static T Read<T>(string xml, Func<XmlReader, T> read)
+        {
+            XmlReader reader = XmlReader.Create(new StringReader(xml));
             reader.MoveToContent();
-            return read(reader);
+            Task<T> task = Task.Run(() => read(reader));
+            Assert.True(task.Wait(10000), "the read does not end");
+            return task.Result;
         }
 
         [Fact]
@@ -44,6 +55,10 @@ namespace MinoTia.WSEventing.Tests
             Assert.Equal(subscribe.Expires.Value, read.Expires.Value);
             Assert.Equal("urn:dialect", read.FilterDialect);
             Assert.Equal(new[] { "a", "b" }, read.CustomFilters);
+
+            // an unknown child and text are passed over
+            Subscribe skipped = Read("<wse:Subscribe xmlns:wse='http://schemas.xmlsoap.org/ws/2004/08/eventing'><wse:Other><x/></wse:Other>text<wse:Expires>PT1H</wse:Expires></wse:Subscribe>", r => new Subscribe(r));
+            Assert.NotNull(skipped.Expires);
         }
 
         [Fact]
@@ -54,7 +69,9 @@ namespace MinoTia.WSEventing.Tests
                 Manager = new SubscriptionManager(new Uri("http://127.0.0.1/manager"), new Identifier()),
                 Delivery = new Delivery { DeliveryMode = "urn:pull", DeliveryTo = "warehouse" },
                 Expires = new DateTime(2030, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToLocalTime(),
-                SubscriptionTopic = "Orders"
+                SubscriptionTopic = "Orders",
+                FilterDialect = "urn:dialect",
+                CustomFilters = { "a" }
             };
 
             Subscription read = RoundTrip(subscription.WriteXml, r => new Subscription(r));
@@ -64,6 +81,20 @@ namespace MinoTia.WSEventing.Tests
             Assert.Equal("urn:pull", read.Delivery.DeliveryMode);
             Assert.Equal(subscription.Expires, read.Expires.ToLocalTime());
             Assert.Equal("Orders", read.SubscriptionTopic);
+            Assert.Equal("urn:dialect", read.FilterDialect);
+            Assert.Equal(new[] { "a" }, read.CustomFilters);
+
+            // an unknown child is passed over
+            Assert.Equal("Orders", Read("<wse:Subscription xmlns:wse='http://schemas.xmlsoap.org/ws/2004/08/eventing'><wse:Other/><wse:SubscriptionTopic>Orders</wse:SubscriptionTopic></wse:Subscription>", r => new Subscription(r)).SubscriptionTopic);
+        }
+
+        [Fact]
+        public void EmptyRequestsAndTheDeliveryModeFaultDetailReadBack()
+        {
+            Assert.True(RoundTrip(new GetStatus().WriteXml, r => { new GetStatus().ReadXml(r); return r.EOF; }));
+            Assert.True(RoundTrip(new Unsubscribe().WriteXml, r => { new Unsubscribe().ReadXml(r); return r.EOF; }));
+            SupportedDeliveryMode modes = RoundTrip(new SupportedDeliveryMode(new List<string> { "urn:push", "urn:pull" }).WriteXml, r => { SupportedDeliveryMode m = new SupportedDeliveryMode(); m.ReadXml(r); return m; });
+            Assert.Equal(new[] { "urn:push", "urn:pull" }, modes.Modes);
         }
 
         [Fact]

@@ -170,6 +170,8 @@ namespace MinoTia.WSEventing.Common
                     {
                         // store filter dialect definition and read filters
                         _filterDialect = dialect;
+                        // An empty Filter element has no end tag to read.
+                        bool isEmpty = reader.IsEmptyElement;
                         reader.ReadStartElement(WSEventing.WSEvents.Filter.Element.Name, WSEventing.WSEvents.Filter.Element.NamespaceURI);
                         // Collects consecutive custom filter elements in document order. The first
                         // other node stops the loop, and ReadEndElement then requires the Filter
@@ -178,8 +180,14 @@ namespace MinoTia.WSEventing.Common
                         {
                             CustomFilters.Add(reader.ReadElementString());
                         }
-                        reader.ReadEndElement();
+                        if (!isEmpty)
+                            reader.ReadEndElement();
                     }
+                }
+                else
+                {
+                    // Any other element or text is skipped.
+                    reader.Skip();
                 }
                 // Skips whitespace and comments so the loop test sees the next element or the
                 // closing Subscribe tag.

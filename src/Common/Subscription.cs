@@ -143,13 +143,35 @@ namespace MinoTia.WSEventing.Common
                 }
                 else if (reader.IsStartElement("Filter", ProtocolHelper.Namespaces.WSE.NamespaceUri))
                 {
-                            
-                    this.Filter = new XPathMessageFilter(reader);
+                    // A missing Dialect counts as XPath; any other dialect carries CustomFilter
+                    // children, as WriteXml writes them.
+                    string dialect = reader.GetAttribute("Dialect");
+                    if (dialect == null || WSEventing.IsXPathDialect(dialect))
+                    {
+                        this.Filter = new XPathMessageFilter(reader);
+                    }
+                    else
+                    {
+                        this.FilterDialect = dialect;
+                        bool isEmpty = reader.IsEmptyElement;
+                        reader.ReadStartElement();
+                        while (reader.IsStartElement("CustomFilter"))
+                        {
+                            this.CustomFilters.Add(reader.ReadElementString());
+                        }
+                        if (!isEmpty)
+                            reader.ReadEndElement();
+                    }
                 }
                 else if (reader.IsStartElement("SubscriptionTopic", ProtocolHelper.Namespaces.WSE.NamespaceUri))
                 {
 
                     this.SubscriptionTopic = reader.ReadElementContentAsString();
+                }
+                else
+                {
+                    // Any other element or text is skipped.
+                    reader.Skip();
                 }
                 
                 // Skips whitespace and comments so the EndElement test sees the next real node.
@@ -197,8 +219,9 @@ namespace MinoTia.WSEventing.Common
             else // a custom filter specified
             {
                 // Custom dialect: one Filter element carrying the Dialect attribute and one
-                // CustomFilter child per string. An empty list gives an empty Filter element.
-                writer.WriteStartElement("Filter");
+                // CustomFilter child per string. An empty list gives an empty Filter element. It is
+                // written in the eventing namespace, as ReadXml expects it.
+                writer.WriteStartElement("wse", "Filter", ProtocolHelper.Namespaces.WSE.NamespaceUri);
                 writer.WriteAttributeString("Dialect", this.FilterDialect);
                 foreach (string s in this.CustomFilters)
                 {
