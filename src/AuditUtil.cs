@@ -184,10 +184,11 @@ namespace MinoTia.WSEventing
                 {
                     while (nodeIterator.MoveNext())
                     {
-                        nodeIterator.Current.MoveToChild("Detail", envelopeNamespace);
-                        nodeIterator.Current.MoveToChild("ExceptionDetail", serviceModelNamespace);
-                        nodeIterator.Current.MoveToChild("Message", serviceModelNamespace);
-                        faultException = nodeIterator.Current.Value;
+                        // a fault without an exception detail has no message to give
+                        if (nodeIterator.Current.MoveToChild("Detail", envelopeNamespace) &&
+                            nodeIterator.Current.MoveToChild("ExceptionDetail", serviceModelNamespace) &&
+                            nodeIterator.Current.MoveToChild("Message", serviceModelNamespace))
+                            faultException = nodeIterator.Current.Value;
                         break;
                     }
                 }

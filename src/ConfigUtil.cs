@@ -32,15 +32,15 @@ namespace MinoTia.WSEventing
             }
             else
             {
-                // "00:01:30" parses as 90 s; "2.5" is read as seconds and gives 2.5 s. Bad text
-                // throws FormatException to the caller.
+                // "00:01:30" parses as 90 s; "2.5" is read as seconds, in any culture, and gives
+                // 2.5 s. Bad text throws FormatException to the caller.
                 if (setting.Contains(":"))
                 {
                     return TimeSpan.Parse(setting);
                 }
                 else // just seconds
                 {
-                    return TimeSpan.FromSeconds(double.Parse(setting));
+                    return TimeSpan.FromSeconds(double.Parse(setting, System.Globalization.CultureInfo.InvariantCulture));
                 }
             }
         }

@@ -213,8 +213,8 @@ namespace MinoTia.WSEventing
             //T: 主題字串識別碼
             string Identifier = this.Properties["topic"] as string;
 
-            // Subscriptions are deleted inside the transaction, but the end notices go out on the
-            // thread pool and are sent even if the transaction does not complete.
+            // Subscriptions are deleted inside the transaction, which completes once every end
+            // notice is queued; the notices go out on the thread pool.
             using (TransactionScope T = new TransactionScope(TransactionScopeOption.Required))
             {
                 IList<Subscription> Subscriptions = Adapter.Delete<Subscription>(Identifier);
@@ -227,15 +227,15 @@ namespace MinoTia.WSEventing
                     //產生發送給訂閱者的通知訊息
                     SubscriptionEnd End = new SubscriptionEnd(Sub.Manager,
                         Convert.ToSubscriptionEndCode(code), reason,
-                        culturename == String.Empty ? 
+                        String.IsNullOrEmpty(culturename) ? 
                         System.Globalization.CultureInfo.CurrentCulture :
                         new System.Globalization.CultureInfo(culturename));
                     //發送
                     CancelState State = new CancelState(Sub.EndTo, End, this.Properties);
-                    // Only an empty culture name falls back to the current culture; a null one is
-                    // passed to CultureInfo and throws.
+                    // A null or empty culture name falls back to the current culture.
                     ThreadPool.QueueUserWorkItem(new WaitCallback(CancelSubscriptionWorker), State);
                 }
+                T.Complete();
             }
         }
         /// <summary>

@@ -124,8 +124,8 @@ namespace MinoTia.WSEventing
 
                     foreach (string messageId in list.Keys)
                     {
-                        // A failure on one message is swallowed so the rest of the batch goes on.
-                        // ConfirmMessage is not reached when parsing that message throws.
+                        // A failure on one message is logged so the rest of the batch goes on.
+                        // ConfirmMessage is not reached when parsing or sending that message throws.
                         try
                         {
                             string message = list[messageId];
@@ -140,8 +140,10 @@ namespace MinoTia.WSEventing
 
                             proxy.ConfirmMessage(_receiverIdentifier, messageId);
                         }
-                        catch
-                        { }
+                        catch (Exception exc)
+                        {
+                            TraceUtil.LogException(exc, "PullReceiveWorker.CheckForMessages() message " + messageId);
+                        }
                     }
 
 
@@ -162,6 +164,8 @@ namespace MinoTia.WSEventing
                     }
                 }
             }
+
+            proxy.Close();
         }
 
         protected virtual string GetLocalDeliveryEndpoint(String messageText)
@@ -173,8 +177,8 @@ namespace MinoTia.WSEventing
         {
             try
             {
-                // One sender per message, disposed afterwards. Errors are logged here and not
-                // passed on to the caller.
+                // One sender per message, disposed afterwards. Errors are logged here and passed
+                // on to the caller, so an unsent message is not confirmed.
                 using (WSEventingSender sender = new WSEventingSender(_localDeliveryEndpointName))
                 {
                     ChannelFactory<IOneWay> factory = sender.ChannelFactory;
@@ -194,6 +198,7 @@ namespace MinoTia.WSEventing
                         catch (Exception exc)
                         {
                             TraceUtil.LogException(exc, "Exception(2) in SendMessage");
+                            throw;
                         }
                         finally
                         {
@@ -211,6 +216,7 @@ namespace MinoTia.WSEventing
             catch (Exception exc)
             {
                 TraceUtil.LogException(exc, "Exception(1) in SendMessage");
+                throw;
             }
         }
 

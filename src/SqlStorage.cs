@@ -46,7 +46,7 @@ namespace MinoTia.WSEventing
 
             subscribe.Delivery.DeliveryMode = row.DELIVERY_MODE ?? "http://schemas.xmlsoap.org/ws/2004/08/eventing/DeliveryModes/Push";
 
-            if (row.DELIVERY_MODE == "http://schemas.xmlsoap.org/ws/2004/08/eventing/DeliveryModes/Push")
+            if (subscribe.Delivery.DeliveryMode == "http://schemas.xmlsoap.org/ws/2004/08/eventing/DeliveryModes/Push")
                 subscribe.Delivery.NotifyTo = new EndpointAddress(new Uri(row.DELIVERY_TO));
             else
                 subscribe.Delivery.DeliveryTo = row.DELIVERY_TO;
@@ -79,7 +79,7 @@ namespace MinoTia.WSEventing
         /// Builds the XML passed as a query parameter, with one FILTER element per entry. For
         /// example, {3:"a"} gives
         /// &lt;ROOT&gt;&lt;FILTER&gt;&lt;FILTER_ID&gt;3&lt;/FILTER_ID&gt;&lt;FILTER_VALUE&gt;a&lt;/FILTER_VALUE&gt;&lt;/FILTER&gt;&lt;/ROOT&gt;.
-        /// An empty dictionary gives &lt;ROOT&gt;&lt;/ROOT&gt;.
+        /// An empty dictionary gives &lt;ROOT&gt;&lt;/ROOT&gt;. Values are escaped as XML text.
         /// </summary>
         private static String BuildXmlParameter(Dictionary<Int32, String> filterValues)
         {
@@ -88,7 +88,7 @@ namespace MinoTia.WSEventing
             builder.Append("<ROOT>");
             foreach (Int32 key in filterValues.Keys)
             {
-                builder.Append("<FILTER><FILTER_ID>" + key + "</FILTER_ID><FILTER_VALUE>" + filterValues[key] + "</FILTER_VALUE></FILTER>");
+                builder.Append("<FILTER><FILTER_ID>" + key + "</FILTER_ID><FILTER_VALUE>" + System.Security.SecurityElement.Escape(filterValues[key]) + "</FILTER_VALUE></FILTER>");
             }
             builder.Append("</ROOT>");
             return builder.ToString();
@@ -145,13 +145,16 @@ namespace MinoTia.WSEventing
         #region SQL Loading
         /// <summary>
         /// Loads one repository's filter dialects and XPath-dialect subscriptions into memory
-        /// adapters. The unlocked check skips work cheaply. It is repeated under the lock because
+        /// adapters. The first check skips work cheaply. It is repeated under the lock because
         /// another thread may have finished loading while the database was being read.
         /// </summary>
         public static void GetStorageFromDatabase(string repositoryPath)
         {
-            if (_loadedStorage.Contains(repositoryPath))
-                return;
+            lock (_loadedStorage)
+            {
+                if (_loadedStorage.Contains(repositoryPath))
+                    return;
+            }
 
             // filter dialects
             FilterDialects filterDialects;
@@ -170,9 +173,6 @@ namespace MinoTia.WSEventing
                 if (_loadedStorage.Contains(repositoryPath))
                     return;
 
-            // The path is marked as loaded before any rows are copied. If a later step throws, a
-            // later call returns early and does not retry.
-            _loadedStorage.Add(repositoryPath);
             foreach (FilterDialects.FILTER_DIALECTRow row in filterDialects.FILTER_DIALECT.Rows)
             {
                 HybridDictionary dictionary = new HybridDictionary();
@@ -234,6 +234,9 @@ namespace MinoTia.WSEventing
                 }
 
             }
+            // The path is marked as loaded once every row is copied. If a step above throws, a
+            // later call loads it again.
+            _loadedStorage.Add(repositoryPath);
         }
         }
         #endregion

@@ -50,7 +50,7 @@ namespace MinoTia.WSEventing
             properties.Add("topic", "FilterDialects");
             
             MemoryStorageAdapter msa = new MemoryStorageAdapter(properties, _configuration == null? null : _configuration.FilePath);            
-            return msa.Get<FilterDialect>("CustomFilterDialects");            
+            return msa.Get<FilterDialect>("FilterDialects");            
         }
 
         /// <summary>
@@ -73,11 +73,17 @@ namespace MinoTia.WSEventing
                 // in-memory adapter below.
                 request.FilterDialect = "http://www.w3.org/TR/1999/REC-xpath-19991116";
             }
+            // Throws for a filter dialect not in the list built by Init.
+            new SupportedDialect(_filtering).IsSupported(request.FilterDialect, true);
 
             // identifier
             Identifier id = new Identifier();
 
-            // expires
+            // expires; a request without one gets a subscription that does not expire
+            if (request.Expires == null)
+            {
+                request.Expires = new Expires(DateTime.MaxValue);
+            }
             Expires expires = request.Expires;
 
             // The subscription manager address is this service's own endpoint, so later

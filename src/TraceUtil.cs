@@ -138,9 +138,8 @@ namespace MinoTia.WSEventing
                 {
                     while (iter.MoveNext())
                     {
-                        // MoveToChild leaves the navigator in place on failure, so an element that
-                        // is missing makes the following MoveToParent calls land on the wrong
-                        // node.
+                        // MoveToChild leaves the navigator in place on failure, so the detail is
+                        // read only when the fault has an exception detail.
                         iter.Current.MoveToChild("Reason", soapns);
                         iter.Current.MoveToChild("Text", soapns);
                         // Reason is read but never written to the log.
@@ -148,18 +147,20 @@ namespace MinoTia.WSEventing
                         iter.Current.MoveToParent();
                         iter.Current.MoveToParent();
                         //Detail
-                        iter.Current.MoveToChild("Detail", soapns);
-                        iter.Current.MoveToChild("ExceptionDetail", faultns);
-                        iter.Current.MoveToChild("Message", faultns);
-                        message = iter.Current.Value;
-                        iter.Current.MoveToParent();
-                        iter.Current.MoveToChild("StackTrace", faultns);
-                        stacktrace = iter.Current.Value;
-                        iter.Current.MoveToParent();
-                        iter.Current.MoveToChild("Type", faultns);
-                        type = iter.Current.Value;
-                        iter.Current.MoveToParent();
-                        iter.Current.MoveToParent();
+                        if (iter.Current.MoveToChild("Detail", soapns) &&
+                            iter.Current.MoveToChild("ExceptionDetail", faultns))
+                        {
+                            iter.Current.MoveToChild("Message", faultns);
+                            message = iter.Current.Value;
+                            iter.Current.MoveToParent();
+                            iter.Current.MoveToChild("StackTrace", faultns);
+                            stacktrace = iter.Current.Value;
+                            iter.Current.MoveToParent();
+                            iter.Current.MoveToChild("Type", faultns);
+                            type = iter.Current.Value;
+                            iter.Current.MoveToParent();
+                            iter.Current.MoveToParent();
+                        }
                     }
                 }
 

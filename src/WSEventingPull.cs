@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace MinoTia.WSEventing
 {
@@ -39,7 +40,11 @@ namespace MinoTia.WSEventing
         {
             try
             {
-                Adapters.MessageUtil.DeleteMessage(Int32.Parse(messageId), null);
+                // Only a message queued for this delivery address is deleted.
+                int id = Int32.Parse(messageId);
+                List<Adapters.PersistedMessage> messages = Adapters.MessageUtil.GetAllMessagesToShow(deliveryTo);
+                if (messages != null && messages.Exists(m => m.MessageId == id && m.DeliveryTo == deliveryTo))
+                    Adapters.MessageUtil.DeleteMessage(id, null);
             }
             catch (Exception ex)
             {

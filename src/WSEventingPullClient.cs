@@ -135,6 +135,8 @@ namespace MinoTia.WSEventing {
             }
             catch (Exception)
             {
+                // a channel that can't be closed is aborted
+                this.Abort();
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.ServiceModel;
+using System.Transactions;
 using MinoTia.WSEventing.Adapters;
 using MinoTia.WSEventing.Common;
 using MinoTia.WSEventing.Subscriptions;
@@ -78,6 +79,20 @@ namespace MinoTia.WSEventing.Tests
                 Assert.Contains("eventing/SubscriptionEnd", end);
                 Assert.Contains("SourceCanceling", end);
                 Assert.Contains("closing", end);
+
+                // in the caller's transaction, which still completes, and with no culture name
+                using (ServiceContext.Enter(HostTests.Eventing))
+                {
+                    HostTests.Manager.Subscribe(new SubscribeRequest { Delivery = new Delivery(HostTests.Pull, null) { DeliveryTo = "cancel-test" }, EndTo = new EndpointAddress(endTo.Address) });
+                }
+                using (TransactionScope scope = new TransactionScope())
+                {
+                    new NotificationManagerService(Minotia.Configuration.ConfigurationManager.GetCurrentServiceConfiguration()).CancelSubscription(new Uri("http://schemas.xmlsoap.org/ws/2004/08/eventing/SourceCanceling"), "closed", null);
+                    Assert.Equal(TransactionStatus.Active, Transaction.Current.TransactionInformation.Status);
+                    scope.Complete();
+                }
+                Assert.Empty(HostTests.Manager.ListSubscriptions());
+                Assert.Contains("closed", endTo.Next(20));
             }
         }
 
@@ -105,10 +120,13 @@ namespace MinoTia.WSEventing.Tests
                 HostTests.Manager.Subscribe(new SubscribeRequest { SubscriptionTopic = "Orders", Delivery = new Delivery(HostTests.Pull, null) { DeliveryTo = "pull-receive" }, Expires = new Expires(DateTime.Now.AddHours(1)) });
             }
             HostTests.Notify(9);
+            PullReceiveWorker worker = new PullReceiveWorker("pull-receive", "Orders", "local", "pull");
+            worker.Open();
+            // while the local endpoint is down, the pulled message is not confirmed
+            System.Threading.Thread.Sleep(4000);
+            Assert.NotNull(MessageUtil.GetAllMessagesToShow("pull-receive"));
             using (Receiver local = new Receiver(9000).Start())
             {
-                PullReceiveWorker worker = new PullReceiveWorker("pull-receive", "Orders", "local", "pull");
-                worker.Open();
                 try
                 {
                     Assert.Contains("<Id>9</Id>", local.Next(20));

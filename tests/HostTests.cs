@@ -134,9 +134,17 @@ namespace MinoTia.WSEventing.Tests
             Assert.Null(GetMessages("pull-test", "Other"));
             Assert.Null(GetMessages("unknown", "Orders"));
 
-            Soap.Post("http://127.0.0.1:8104/pull", "http://tempuri.org/IWSEventingPull/ConfirmMessage",
-                "<ConfirmMessage xmlns='http://tempuri.org/'><deliveryTo>pull-test</deliveryTo><messageId>" + messages.Single().Key + "</messageId></ConfirmMessage>");
+            // another delivery address can't confirm it
+            Confirm("other", messages.Single().Key);
+            Assert.NotNull(GetMessages("pull-test", "Orders"));
+            Confirm("pull-test", messages.Single().Key);
             Assert.Null(GetMessages("pull-test", "Orders"));
+        }
+
+        private static void Confirm(string deliveryTo, string messageId)
+        {
+            Soap.Post("http://127.0.0.1:8104/pull", "http://tempuri.org/IWSEventingPull/ConfirmMessage",
+                "<ConfirmMessage xmlns='http://tempuri.org/'><deliveryTo>" + deliveryTo + "</deliveryTo><messageId>" + messageId + "</messageId></ConfirmMessage>");
         }
 
         /// <summary>
@@ -185,6 +193,26 @@ namespace MinoTia.WSEventing.Tests
                 SubscribeResponse response = Manager.Subscribe(request);
                 Assert.Equal(Eventing, response.SubscriptionManager.EndpointAddress.Uri.OriginalString);
                 Assert.Equal(request.Expires.Value, Manager.GetStatus(new GetStatusRequest(response.SubscriptionManager.Identifier)).Expires.Value);
+
+                // without an expiry the subscription does not expire
+                request.Expires = null;
+                Assert.Equal(DateTime.MaxValue, Manager.GetStatus(new GetStatusRequest(Manager.Subscribe(request).SubscriptionManager.Identifier)).Expires.Value);
+            }
+        }
+
+        [Fact]
+        public void UnreadableStoredMessageIsTriedAgainAfterAPause()
+        {
+            string notifyTo = "http://127.0.0.1:9108/receiver/";
+            using (TraceLines trace = new TraceLines())
+            {
+                Subscribe(notifyTo);
+                MessageStorage unreadable = new MessageStorage { DeliveryTo = notifyTo, CreateTime = DateTime.Now, LastSendTime = DateTime.Now, MessageText = "unreadable" };
+                int id = MessageUtil.CreateMessage(unreadable, new Subscription { Delivery = new Delivery(Push, null) }, AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+                System.Threading.Thread.Sleep(5000);
+                MessageUtil.DeleteMessage(id, null);
+                // the worker waits its interval (2 s) after each failed try
+                Assert.InRange(trace.Lines.Count(l => l.StartsWith("AUDIT") && l.Contains("\nWSEV> ")), 1, 4);
             }
         }
     }

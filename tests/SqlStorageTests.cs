@@ -65,6 +65,10 @@ namespace MinoTia.WSEventing.Tests
             subscription.Filter = new XPathMessageFilter("//nsmgr:Id = 7", ns);
             ResourceDescriptor rd = new ResourceDescriptor(subscription.Manager.Identifier.Value, subscription.Expires) { Topic = Topic.Value };
 
+            // a row that can't be read fails the load; once it is gone, the next load reads the path
+            Sql("INSERT INTO wsev.SUBSCRIPTIONS (IDENTIFIER, SUBSCRIPTION_MANAGER_ENDPOINT, DELIVERY_MODE, DELIVERY_TO, EXPIRES, FILTER_DIALECT) VALUES ('bad', 'no uri', 'push', 'x', '2100-01-01', 'XPathDialect')");
+            Assert.ThrowsAny<Exception>(() => SqlStorage.GetStorageFromDatabase(path));
+            Sql("DELETE FROM wsev.SUBSCRIPTIONS WHERE IDENTIFIER = 'bad'");
             SqlStorage.StoreToDatabase(rd, subscription, path);
             SqlStorage.GetStorageFromDatabase(path);
 
@@ -108,6 +112,11 @@ namespace MinoTia.WSEventing.Tests
             first.Priority = 2;
             MessageUtil.UpdateMessageSendTimeAndPriority(first, ConfigPath);
             Assert.Equal(newer, MessageUtil.GetMessageToSend(to, null, null).MessageId);
+
+            // a message given without its text is stored with its body
+            MessageStorage untexted = new MessageStorage { DeliveryTo = "http://127.0.0.1:1/untexted", CreateTime = DateTime.Now, LastSendTime = DateTime.Now, Message = MessageUtil.getMessageFromString(string.Format(Envelope, 3)) };
+            MessageUtil.CreateMessage(untexted, NewSubscription("http://127.0.0.1/x", null), ConfigPath);
+            Assert.Contains("<Id>3</Id>", MessageUtil.GetMessageToSend(untexted.DeliveryTo, null, null).MessageText);
         }
 
         [Fact]
@@ -120,9 +129,9 @@ namespace MinoTia.WSEventing.Tests
             string id = subscription.Manager.Identifier.Value.ToString();
             Sql("INSERT INTO wsev.SUBSCRIPTIONS (IDENTIFIER, SUBSCRIPTION_MANAGER_ENDPOINT, DELIVERY_MODE, DELIVERY_TO, EXPIRES, FILTER_DIALECT) VALUES ('"
                 + id + "', 'http://127.0.0.1/manager', 'push', 'pull-name', '2100-01-01', '" + dialect + "');"
-                + "INSERT INTO wsev.SUBSCRIPTION_FILTERS (IDENTIFIER, FILTER_VALUE, FILTER_ID) VALUES ('" + id + "', 'x', 901), ('" + id + "', 'y', 902);");
+                + "INSERT INTO wsev.SUBSCRIPTION_FILTERS (IDENTIFIER, FILTER_VALUE, FILTER_ID) VALUES ('" + id + "', 'x', 901), ('" + id + "', 'y<&', 902);");
 
-            IList<Subscription> found = SqlStorage.GetCustomFilterSubscriptions(dialect, new Dictionary<int, string> { { 901, "x" }, { 902, "y" } }, ConfigPath);
+            IList<Subscription> found = SqlStorage.GetCustomFilterSubscriptions(dialect, new Dictionary<int, string> { { 901, "x" }, { 902, "y<&" } }, ConfigPath);
             Assert.Equal("pull-name", found.Single().Delivery.DeliveryTo);
             Assert.Equal(id, found.Single().Manager.Identifier.Value.ToString());
             Assert.Empty(SqlStorage.GetCustomFilterSubscriptions(dialect, new Dictionary<int, string> { { 901, "x" }, { 902, "other" } }, ConfigPath));

@@ -107,9 +107,10 @@ namespace MinoTia.WSEventing.Adapters
 
                 return (string)nav.Evaluate(xmlExpression);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // A missing file, bad XML or an invalid expression all end up as null.
+                // A missing file, bad XML or an invalid expression all end up as null, logged.
+                TraceUtil.LogException(ex, "GetConnectionString");
                 return null;
             }
         }
@@ -284,7 +285,7 @@ namespace MinoTia.WSEventing.Adapters
 
             row.PK_MESSAGE = -1;
             // Stored text is preferred; the Message object is only serialised when there is no
-            // text.
+            // text, from a copy, as buffering consumes the original.
             if (!String.IsNullOrEmpty(messageStorage.MessageText))
             {
                 row.MESSAGE = messageStorage.MessageText;
@@ -293,7 +294,7 @@ namespace MinoTia.WSEventing.Adapters
             {
                 using (MessageBuffer mb = messageStorage.Message.CreateBufferedCopy(16777215))
                 {
-                    row.MESSAGE = messageStorage.Message.ToString();
+                    row.MESSAGE = mb.CreateMessage().ToString();
                 }  
             }
             dset.MESSAGES.AddMESSAGESRow(row);

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
 
@@ -8,7 +9,7 @@ namespace MinoTia.WSEventing.Common
     /// </summary>
     public static class CommonSubscriptionManager
     {
-        private static Dictionary<string, SubscriptionManagerService> _managers = new Dictionary<string, SubscriptionManagerService>();
+        private static ConcurrentDictionary<string, SubscriptionManagerService> _managers = new ConcurrentDictionary<string, SubscriptionManagerService>();
 
         public static SubscriptionManagerService Manager(Configuration configuration)
         {
@@ -18,14 +19,14 @@ namespace MinoTia.WSEventing.Common
                 return new SubscriptionManagerService();
             }
             // Double-checked add: the second check under the lock stops two threads from both
-            // adding the same path, which would make Add throw.
+            // building a service for the same path; the dictionary may be read while it is added to.
             if (!_managers.ContainsKey(configuration.FilePath))
             {
                 lock (_managers)
                 {
                     if (!_managers.ContainsKey(configuration.FilePath))
                     {
-                        _managers.Add(configuration.FilePath, new SubscriptionManagerService(configuration));
+                        _managers.TryAdd(configuration.FilePath, new SubscriptionManagerService(configuration));
                     }
                 }
             }

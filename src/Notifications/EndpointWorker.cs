@@ -63,10 +63,11 @@ namespace MinoTia.WSEventing.Notifications
                 }
                 catch
                 {
-                    // if the saved channel is faulted, reauth it
+                    // if the saved channel is faulted, abort it and reauth
                     //
                     try
                     {
+                        channel.Abort();
                         channel = cf.CreateChannel();
                         channel.Open();
                     }
@@ -191,8 +192,8 @@ namespace MinoTia.WSEventing.Notifications
                                 {
                                     // SOAPFault returned, handle it
                                     //
-                                    response.CreateBufferedCopy(Int32.MaxValue);
-                                    string message = response.ToString();
+                                    MessageBuffer fault = response.CreateBufferedCopy(Int32.MaxValue);
+                                    string message = fault.CreateMessage().ToString();
                                     TraceUtil.LogFaultException(message, "Exception in DoWork endpoint " + this._endpointUri);
 
                                     #region Auditing
@@ -297,6 +298,7 @@ namespace MinoTia.WSEventing.Notifications
                         //
                         TraceUtil.LogException(ex, "EndpointWorker.DoWork()", string.Format("\nEndpoint address: {0}\nConfiguration path: {1}\nClient endpoint name: {2}", this._endpointUri, _worker.Configuration, clientEndpointName));
                         AuditLogger.LogMessage(AuditLevel.Error, AuditFacility.ApplServer, "WSEV", "WSEV> " + AuditUtil.GetExceptionString(ex), null);
+                        Thread.Sleep(new TimeSpan(0, 0, _worker.Interval));
                     }
                 }
             }

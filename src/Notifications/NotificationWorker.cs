@@ -47,7 +47,7 @@ namespace MinoTia.WSEventing.Notifications
 
             lock (_workers)
             {
-                if (!_workers.ContainsValue(this))
+                if (!_workers.ContainsKey(_configuration.FilePath))
                 {
                     _workers.Add(_configuration.FilePath, this);
                 }

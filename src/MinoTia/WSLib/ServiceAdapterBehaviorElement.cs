@@ -76,8 +76,12 @@ namespace MinoTia.WSLib
 
             this.AdapterTypeName = AdapterExtension.AdapterTypeName;
 
-            //setting the attribute by sections variable
-            this._unrecognizedAttributesOrElements = AdapterExtension._unrecognizedAttributesOrElements;
+            //setting the attribute by sections variable, a copy of its own
+            this._unrecognizedAttributesOrElements = new HybridDictionary(true);
+            foreach (System.Collections.DictionaryEntry parameter in AdapterExtension._unrecognizedAttributesOrElements)
+            {
+                this._unrecognizedAttributesOrElements.Add(parameter.Key, parameter.Value);
+            }
         }
 
         /// <summary>
