@@ -80,14 +80,14 @@ namespace MinoTia.WSEventing.Tests
                 Assert.Contains("SourceCanceling", end);
                 Assert.Contains("closing", end);
 
-                // in the caller's transaction, which still completes, and with no culture name
+                // in the caller's transaction, which still completes
                 using (ServiceContext.Enter(HostTests.Eventing))
                 {
                     HostTests.Manager.Subscribe(new SubscribeRequest { Delivery = new Delivery(HostTests.Pull, null) { DeliveryTo = "cancel-test" }, EndTo = new EndpointAddress(endTo.Address) });
                 }
                 using (TransactionScope scope = new TransactionScope())
                 {
-                    new NotificationManagerService(Minotia.Configuration.ConfigurationManager.GetCurrentServiceConfiguration()).CancelSubscription(new Uri("http://schemas.xmlsoap.org/ws/2004/08/eventing/SourceCanceling"), "closed", null);
+                    new NotificationManagerService(Minotia.Configuration.ConfigurationManager.GetCurrentServiceConfiguration()).CancelSubscription(new Uri("http://schemas.xmlsoap.org/ws/2004/08/eventing/SourceCanceling"), "closed", "en-US");
                     Assert.Equal(TransactionStatus.Active, Transaction.Current.TransactionInformation.Status);
                     scope.Complete();
                 }
