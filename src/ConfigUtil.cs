@@ -49,21 +49,21 @@ namespace MinoTia.WSEventing
         /// <summary>
         /// Returns null when the key is absent, so callers can tell missing from empty.
         /// </summary>
-        public static string GetSetting(System.Configuration.Configuration _configuration, string key)
+        public static string GetSetting(System.Configuration.Configuration configuration, string key)
         {
-            if (_configuration.AppSettings.Settings[key] == null)
+            if (configuration.AppSettings.Settings[key] == null)
             {
                 return null;
             }
             else
             {
-                return _configuration.AppSettings.Settings[key].Value;
+                return configuration.AppSettings.Settings[key].Value;
             }
         }
 
-        public static string GetSetting(System.Configuration.Configuration _configuration, string key, string defaultValue)
+        public static string GetSetting(System.Configuration.Configuration configuration, string key, string defaultValue)
         {
-            string setting = GetSetting(_configuration, key);
+            string setting = GetSetting(configuration, key);
 
             if (setting == null)
             {
@@ -75,9 +75,9 @@ namespace MinoTia.WSEventing
             }
         }
 
-        public static int GetSetting(System.Configuration.Configuration _configuration, string key, int defaultValue)
+        public static int GetSetting(System.Configuration.Configuration configuration, string key, int defaultValue)
         {
-            string setting = GetSetting(_configuration, key);
+            string setting = GetSetting(configuration, key);
 
             if (setting == null)
             {

@@ -98,13 +98,13 @@ namespace MinoTia.WSEventing
                     if (Mode == null)
                         throw new Exception(string.Format("Missing attribute mode at element {0}", reader.Name));
 
-                    string AName = reader.GetAttribute("type");
+                    string typeName = reader.GetAttribute("type");
                     // Type is optional. Type.GetType needs an assembly-qualified name for types
                     // outside the calling assembly and mscorlib, and returns null when the type is
                     // not found.
-                    if (!string.IsNullOrEmpty(AName))
+                    if (!string.IsNullOrEmpty(typeName))
                     {
-                        this.Type = Type.GetType(AName);
+                        this.Type = Type.GetType(typeName);
                         if (Type == null)
                             throw new Exception(string.Format("Can't create a type at element {0}", reader.Name));
                     }

@@ -79,12 +79,12 @@ namespace MinoTia.WSEventing
                     //************************
                     //* 準備訊息供檢視        *
                     //************************
-                    IList<FilterDialect> Dilects = GetFilterDialects();                    
+                    IList<FilterDialect> Dialects = GetFilterDialects();                    
                     // One navigator is reused for every filter, so it must be moved back to the
                     // root before each compile and select.
-                    XPathNavigator dummynav = Buffer.CreateNavigator();
+                    XPathNavigator navigator = Buffer.CreateNavigator();
                     //將訂閱者訂閱的訊息類型保留下來，再查出這些類型所屬的 subscription
-                    foreach (FilterDialect dialect in Dilects)
+                    foreach (FilterDialect dialect in Dialects)
                     {
                         // Maps each filter id to the inner XML of its first match, or to an empty
                         // string when nothing matches, so the storage query receives a value for
@@ -92,20 +92,20 @@ namespace MinoTia.WSEventing
                         Dictionary<int, string> dict = new Dictionary<int, string>();
                         foreach (CustomFilter filter in dialect.Filters)
                         {
-                            dummynav.MoveToRoot();
+                            navigator.MoveToRoot();
                             // The expression is compiled again for every message; a malformed
                             // FilterXPath throws here and aborts the whole fire for every
                             // subscriber.
-                            XPathExpression exp = dummynav.Compile(filter.FilterXPath);
+                            XPathExpression exp = navigator.Compile(filter.FilterXPath);
                             if (!String.IsNullOrEmpty(filter.FilterNamespaceAlias))
                             {
-                                XmlNamespaceManager ns = new XmlNamespaceManager(dummynav.NameTable);
+                                XmlNamespaceManager ns = new XmlNamespaceManager(navigator.NameTable);
                                 // A null namespace becomes an empty string, which binds the alias
                                 // to no namespace.
                                 ns.AddNamespace(filter.FilterNamespaceAlias, filter.FilterNamespace ?? "");
                                 exp.SetContext(ns);
                             }
-                            XPathNodeIterator Iterator = dummynav.Select(exp);
+                            XPathNodeIterator Iterator = navigator.Select(exp);
                             if (Iterator.Count == 0)
                                 dict[filter.FilterId] = "";
                             else
@@ -360,7 +360,7 @@ namespace MinoTia.WSEventing
         /// method, which must return a string. A missing type or method ends in a
         /// NullReferenceException.
         /// </summary>
-        private string PerformCustomAction(string msgText, string enpoint, FilterDialect dialect)
+        private string PerformCustomAction(string msgText, string endpoint, FilterDialect dialect)
         {
             if (string.IsNullOrEmpty(dialect.CustomAction))
                 return msgText;
@@ -368,7 +368,7 @@ namespace MinoTia.WSEventing
             // The true argument makes the type name lookup case-insensitive.
             object translator = assembly.CreateInstance(dialect.CustomAction, true);
             MethodInfo method = translator.GetType().GetMethod("Translate");
-            return (string)method.Invoke(translator, new object[] { msgText, enpoint });
+            return (string)method.Invoke(translator, new object[] { msgText, endpoint });
         }
         private static int interval = 20;
     }

@@ -27,9 +27,9 @@ namespace MinoTia.WSEventing
         /// Defaults are 1 s after a processed batch, 25 s after an empty poll and 90 s after a
         /// failed poll.
         /// </summary>
-        private TimeSpan _checkIntevalBetweenMessages = TimeSpan.FromSeconds(1);
-        private TimeSpan _checkInteval = TimeSpan.FromSeconds(25);
-        private TimeSpan _checkIntevalAfterError = TimeSpan.FromSeconds(90);
+        private TimeSpan _checkIntervalBetweenMessages = TimeSpan.FromSeconds(1);
+        private TimeSpan _checkInterval = TimeSpan.FromSeconds(25);
+        private TimeSpan _checkIntervalAfterError = TimeSpan.FromSeconds(90);
 
         private WSEventingPullClient proxy;
 
@@ -47,21 +47,21 @@ namespace MinoTia.WSEventing
             // setting's default. Values are whole seconds like "30" or hh:mm:ss.
             try
             {
-                _checkInteval = ConfigUtil.GetTimespan("PullReceive.SecondsCheckInterval", _checkInteval);
+                _checkInterval = ConfigUtil.GetTimespan("PullReceive.SecondsCheckInterval", _checkInterval);
             }
             catch
             { }
 
             try
             {
-                _checkIntevalAfterError = ConfigUtil.GetTimespan("PullReceive.SecondsCheckInterval.AfterError", _checkIntevalAfterError);
+                _checkIntervalAfterError = ConfigUtil.GetTimespan("PullReceive.SecondsCheckInterval.AfterError", _checkIntervalAfterError);
             }
             catch
             { }
 
             try
             {
-                _checkIntevalBetweenMessages = ConfigUtil.GetTimespan("PullReceive.SecondsCheckInterval.BetweenMessages", _checkIntevalBetweenMessages);
+                _checkIntervalBetweenMessages = ConfigUtil.GetTimespan("PullReceive.SecondsCheckInterval.BetweenMessages", _checkIntervalBetweenMessages);
             }
             catch
             { }
@@ -116,7 +116,7 @@ namespace MinoTia.WSEventing
                     {
                         if (!_closing)
                         {
-                            Thread.Sleep(_checkInteval);
+                            Thread.Sleep(_checkInterval);
                         }
 
                         continue;
@@ -149,7 +149,7 @@ namespace MinoTia.WSEventing
 
                     if (!_closing)
                     {
-                        Thread.Sleep(_checkIntevalBetweenMessages);
+                        Thread.Sleep(_checkIntervalBetweenMessages);
                     }
                 }
                 catch (Exception exc)
@@ -160,7 +160,7 @@ namespace MinoTia.WSEventing
 
                     if (!_closing)
                     {
-                        Thread.Sleep(_checkIntevalAfterError);
+                        Thread.Sleep(_checkIntervalAfterError);
                     }
                 }
             }
@@ -188,12 +188,12 @@ namespace MinoTia.WSEventing
                     // sending.
                     using (System.ServiceModel.Channels.MessageBuffer buffer = message.CreateBufferedCopy(int.MaxValue))
                     {
-                        System.ServiceModel.Channels.Message message2 = buffer.CreateMessage();
+                        System.ServiceModel.Channels.Message bufferedMessage = buffer.CreateMessage();
 
                         try
                         {
                             channel.Open();
-                            ((IOneWay)channel).OneWay(message2);
+                            ((IOneWay)channel).OneWay(bufferedMessage);
                         }
                         catch (Exception exc)
                         {

@@ -200,7 +200,7 @@ namespace MinoTia.WSEventing.Adapters
         /// </summary>
         /// <param name="deliveryTo"></param>
         /// <returns>The message to send</returns>
-        public static MessageStorage GetMessageToSend(string deliveryTo, string deliveryMode, string subcriptionTopic)
+        public static MessageStorage GetMessageToSend(string deliveryTo, string deliveryMode, string subscriptionTopic)
         {
             MessageStorage messageStorage = null;
             try
@@ -232,7 +232,7 @@ namespace MinoTia.WSEventing.Adapters
                         cmd.Parameters.Add("@SUBSCRIPTION_TOPIC", System.Data.SqlDbType.NVarChar);
                         cmd.Parameters["@DELIVERY_TO"].Value = deliveryTo;
                         cmd.Parameters["@DELIVERY_MODE"].Value = deliveryMode;
-                        cmd.Parameters["@SUBSCRIPTION_TOPIC"].Value = subcriptionTopic;
+                        cmd.Parameters["@SUBSCRIPTION_TOPIC"].Value = subscriptionTopic;
 
                         using (SqlDataReader dr = cmd.ExecuteReader())
                         {

@@ -71,11 +71,11 @@ namespace MinoTia.WSEventing.Notifications
                         channel = cf.CreateChannel();
                         channel.Open();
                     }
-                    catch (Exception ex1)
+                    catch (Exception ex)
                     {
                         // reauth failed...shoot for a WCF reauth
                         //
-                        return ex1;
+                        return ex;
                     }
                 }
             }
@@ -120,7 +120,7 @@ namespace MinoTia.WSEventing.Notifications
             //if the sendEndpointName is not presented in the database then
             //assume 'http' endpointname
             var clientEndpointName = string.IsNullOrEmpty(_endpointName) ? "http" : _endpointName;
-            EndpointAddress ea = new EndpointAddress(new Uri(this._endpointUri), GetIdentity(clientEndpointName, _worker.Configuration), new AddressHeaderCollection());
+            EndpointAddress ea = new EndpointAddress(new Uri(this._endpointUri), GetIdentity(clientEndpointName, _worker.ConfigurationPath), new AddressHeaderCollection());
             CustomClientChannel<IOneWay> cf = null;
             IRequestChannel channelClient = null;
 
@@ -151,13 +151,13 @@ namespace MinoTia.WSEventing.Notifications
                         // messages to send in the queue, we need to set up the channel to remote endpoint
                         //
                         if(cf == null)
-                            cf = new CustomClientChannel<IOneWay>(clientEndpointName, ea, _worker.Configuration);
+                            cf = new CustomClientChannel<IOneWay>(clientEndpointName, ea, _worker.ConfigurationPath);
 
                         if (channelClient == null)
                             channelClient = cf.CreateChannel();
 
-                        var ex1 = Open(ref channelClient, cf);
-                        if (ex1 != null)
+                        var openException = Open(ref channelClient, cf);
+                        if (openException != null)
                         {
                             // channel was bad AND failed reauth, do real WCF enpoint reauth
                             //
@@ -168,14 +168,14 @@ namespace MinoTia.WSEventing.Notifications
                             //
                             // issue actual endpoint auth with WCF
                             //
-                            cf = new CustomClientChannel<IOneWay>(clientEndpointName, ea, _worker.Configuration);
+                            cf = new CustomClientChannel<IOneWay>(clientEndpointName, ea, _worker.ConfigurationPath);
                             channelClient = cf.CreateChannel();
 
                             // exceptions on open at this point are real failures
                             //
-                            Exception ex2 = Open(ref channelClient, cf);
-                            if (ex2 != null)
-                                throw ex2;
+                            Exception retryException = Open(ref channelClient, cf);
+                            if (retryException != null)
+                                throw retryException;
                         }
                         
                         // kind of yucky, but it works
@@ -218,7 +218,7 @@ namespace MinoTia.WSEventing.Notifications
                                     messageStorage.LastSendTime = DateTime.Now;
                                     MessageUtil.UpdateMessageSendTimeAndPriority(
                                         messageStorage,
-                                        _worker.Configuration);
+                                        _worker.ConfigurationPath);
 
                                     // pause to allow a fix in the bad confio
                                     //
@@ -229,7 +229,7 @@ namespace MinoTia.WSEventing.Notifications
                                 {
                                     MessageUtil.DeleteMessage(
                                         messageStorage.MessageId,
-                                        _worker.Configuration);
+                                        _worker.ConfigurationPath);
                                 }
                             }
                             catch (CommunicationException ex)
@@ -242,7 +242,7 @@ namespace MinoTia.WSEventing.Notifications
 
                                 MessageUtil.UpdateMessageSendTimeAndPriority(
                                     messageStorage,
-                                    _worker.Configuration);
+                                    _worker.ConfigurationPath);
 
                                 // pause to allow a fix to the remote endpoint
                                 //
@@ -258,7 +258,7 @@ namespace MinoTia.WSEventing.Notifications
 
                                 MessageUtil.UpdateMessageSendTimeAndPriority(
                                     messageStorage,
-                                    _worker.Configuration);
+                                    _worker.ConfigurationPath);
 
                                 // pause to allow a fix in the remote endpoint
                                 //
@@ -296,7 +296,7 @@ namespace MinoTia.WSEventing.Notifications
                         // back off and pick up on next sweep, otherwise
                         // this thread will spin tightly unabashedly
                         //
-                        TraceUtil.LogException(ex, "EndpointWorker.DoWork()", string.Format("\nEndpoint address: {0}\nConfiguration path: {1}\nClient endpoint name: {2}", this._endpointUri, _worker.Configuration, clientEndpointName));
+                        TraceUtil.LogException(ex, "EndpointWorker.DoWork()", string.Format("\nEndpoint address: {0}\nConfiguration path: {1}\nClient endpoint name: {2}", this._endpointUri, _worker.ConfigurationPath, clientEndpointName));
                         AuditLogger.LogMessage(AuditLevel.Error, AuditFacility.ApplServer, "WSEV", "WSEV> " + AuditUtil.GetExceptionString(ex), null);
                         Thread.Sleep(new TimeSpan(0, 0, _worker.Interval));
                     }

@@ -188,7 +188,7 @@ namespace MinoTia.WSEventing.Notifications
             get { return interval; }
         }
 
-        internal string Configuration
+        internal string ConfigurationPath
         {
             get { return _configuration.FilePath; }
         }

@@ -147,12 +147,12 @@ namespace MinoTia.WSLib
             // Flags come in as text such as "true". Convert.ToBoolean throws FormatException for
             // other text. TransactionAutoComplete is read only when TransactionScopeRequired is
             // present.
-            string transScoper = this.Parameters["TransactionScopeRequired"] as string;
-            if (transScoper != null)
+            string transactionScopeRequired = this.Parameters["TransactionScopeRequired"] as string;
+            if (transactionScopeRequired != null)
             {
                 string autoComplete = this.Parameters["TransactionAutoComplete"] as string;
 
-                dispatch.TransactionRequired = Convert.ToBoolean(transScoper);
+                dispatch.TransactionRequired = Convert.ToBoolean(transactionScopeRequired);
                 if (autoComplete != null)
                 {
                     dispatch.TransactionAutoComplete = Convert.ToBoolean(autoComplete);
