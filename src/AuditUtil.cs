@@ -138,7 +138,6 @@ namespace MinoTia.WSEventing
                 ParticipantObjectIdentificationType participantObject = new ParticipantObjectIdentificationType();
                 participantObject.ParticipantObjectIDTypeCode = new CodedValueType(MinoTia.Security.Audit.CodeSystem.WSEV.Exception);
                 participantObject.ParticipantObjectID = MinoTia.Security.Audit.CodeSystem.WSEV.Exception;
-                new List<TypeValuePairType>();
                 participantObject.ParticipantObjectTypeCode =
                 (byte)ParticipantObjectIdentificationTypeParticipantObjectTypeCode.SystemObject;
                 participantObject.ParticipantObjectSensitivity = "normal";

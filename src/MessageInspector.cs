@@ -66,7 +66,7 @@ namespace MinoTia.WSEventing
         /// </summary>
         public Publisher(XmlReader reader)
         {
-            (this as IXmlSerializable).ReadXml(reader);
+            ReadXml(reader);
         }
 
         #region IXmlSerializable
@@ -146,7 +146,7 @@ namespace MinoTia.WSEventing
     {
         public Publishers(XmlReader reader)
         {
-            (this as IXmlSerializable).ReadXml(reader);
+            ReadXml(reader);
         }
 
         #region IXmlSerializable

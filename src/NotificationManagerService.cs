@@ -43,9 +43,6 @@ namespace MinoTia.WSEventing
         /// </summary>
         public void FireSubscription(Message message)
         {
-            //T: 主題字串識別碼
-            string Identifier = this.Properties["topic"] as string;
-
             // Publishers stays null when there is no operation context or the lookup fails, and
             // only the built-in Push and Pull modes are served then.
             MessageProperties Map = null; Publishers Publishers = null;
@@ -113,8 +110,7 @@ namespace MinoTia.WSEventing
                                 // Only the first matching node is kept; any later matches are
                                 // ignored.
                                 Iterator.MoveNext();
-                                string Text = Iterator.Current.InnerXml;
-                                dict[filter.FilterId] = Text;
+                                dict[filter.FilterId] = Iterator.Current.InnerXml;
                             }
                         }
                         // Subscriptions found by custom filter go only to FireSubscriptionWorker
@@ -283,7 +279,7 @@ namespace MinoTia.WSEventing
                     IRequestChannel Channel = factory.CreateChannel();
                     Channel.Open();
                     Channel.Request(msg);
-                    ((ICommunicationObject)Channel).Close();
+                    Channel.Close();
                 }
             }
             catch (Exception e) { TraceUtil.LogException(e); }

@@ -182,7 +182,7 @@ namespace MinoTia.WSEventing
                 using (WSEventingSender sender = new WSEventingSender(_localDeliveryEndpointName))
                 {
                     ChannelFactory<IOneWay> factory = sender.ChannelFactory;
-                    IRequestChannel channel = (IRequestChannel)factory.CreateChannel();
+                    IRequestChannel channel = factory.CreateChannel();
 
                     // The buffered copy, limited to int.MaxValue bytes, gives a fresh message for
                     // sending.

@@ -11,7 +11,7 @@ using Xunit;
 namespace MinoTia.WSEventing.Tests
 {
     /// <summary>
-    /// The jobs of the host, with its services and worker running in this process on the host's
+    /// The work of the host, with its services and worker running in this process on the host's
     /// configuration, driven over SOAP where Mono's WCF carries the call and through the service
     /// classes where it doesn't (the WS-Eventing replies). Mono's XPathMessageFilter can't
     /// evaluate (Match is not implemented), so these subscriptions carry no XPath filter.

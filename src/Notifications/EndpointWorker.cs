@@ -238,7 +238,7 @@ namespace MinoTia.WSEventing.Notifications
                                 //
                                 commException = ex;
                                 messageStorage.LastSendTime = DateTime.Now;
-                                messageStorage.Priority = 2;
+                                messageStorage.Priority = (byte)MessagePriority.High;
 
                                 MessageUtil.UpdateMessageSendTimeAndPriority(
                                     messageStorage,
@@ -254,7 +254,7 @@ namespace MinoTia.WSEventing.Notifications
                                 //
                                 commException = ex;
                                 messageStorage.LastSendTime = DateTime.Now;
-                                messageStorage.Priority = 1;
+                                messageStorage.Priority = (byte)MessagePriority.Medium;
 
                                 MessageUtil.UpdateMessageSendTimeAndPriority(
                                     messageStorage,

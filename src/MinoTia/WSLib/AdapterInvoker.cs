@@ -142,9 +142,7 @@ namespace MinoTia.WSLib
 
             // The adapter is set before the call so the service method can use it. Only this
             // synchronous path sets it; InvokeBegin passes straight through.
-            object toReturn = this.innerOperationInvoker.Invoke(instance, inputs, out outputs);
-
-            return toReturn;
+            return this.innerOperationInvoker.Invoke(instance, inputs, out outputs);
         }
 
         //

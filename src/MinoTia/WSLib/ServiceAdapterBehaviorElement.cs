@@ -61,8 +61,7 @@ namespace MinoTia.WSLib
                 Type.GetType(adapterTypeName) : null;
 
             // The attribute receives this element's dictionary itself, not a copy.
-            AdapterAttribute newSec = new AdapterAttribute(adapterType, this._unrecognizedAttributesOrElements);
-            return newSec;
+            return new AdapterAttribute(adapterType, this._unrecognizedAttributesOrElements);
         }
 
         /// <summary>

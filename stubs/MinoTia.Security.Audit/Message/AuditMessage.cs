@@ -39,10 +39,6 @@ namespace MinoTia.Security.Audit.Message
         }
     }
 
-    public class TypeValuePairType
-    {
-    }
-
     public class EventIdentificationType
     {
         public CodedValueType EventID { get; set; }
