@@ -34,8 +34,9 @@ namespace MinoTia.WSEventing
         #region Subscriptions
 
         /// <summary>
-        /// Rebuilds a Subscription from a stored row. For Push rows, DELIVERY_TO becomes the
-        /// NotifyTo endpoint address. For any other mode it stays a plain string in DeliveryTo.
+        /// Rebuilds a Subscription from a stored row. For Pull rows DELIVERY_TO stays a plain
+        /// string in DeliveryTo. For any other mode it becomes the NotifyTo endpoint address.
+        /// END_TO, when set, becomes the EndTo endpoint address.
         /// </summary>
         private static Subscription CreateSubscriptionFromDTO(DTO.Subscriptions.SUBSCRIPTIONSRow row)
         {
@@ -46,10 +47,13 @@ namespace MinoTia.WSEventing
 
             subscribe.Delivery.DeliveryMode = row.DELIVERY_MODE ?? "http://schemas.xmlsoap.org/ws/2004/08/eventing/DeliveryModes/Push";
 
-            if (subscribe.Delivery.DeliveryMode == "http://schemas.xmlsoap.org/ws/2004/08/eventing/DeliveryModes/Push")
+            if (subscribe.Delivery.DeliveryMode != "http://schemas.xmlsoap.org/ws/2004/08/eventing/DeliveryModes/Pull")
                 subscribe.Delivery.NotifyTo = new EndpointAddress(new Uri(row.DELIVERY_TO));
             else
                 subscribe.Delivery.DeliveryTo = row.DELIVERY_TO;
+
+            if (row.END_TO != null)
+                subscribe.EndTo = new EndpointAddress(new Uri(row.END_TO));
 
             // Every XPath-like dialect is normalized to the XPath 1.0 URI. Other dialects are kept
             // verbatim.

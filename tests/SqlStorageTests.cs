@@ -70,6 +70,12 @@ namespace MinoTia.WSEventing.Tests
             Assert.ThrowsAny<Exception>(() => SqlStorage.GetStorageFromDatabase(path));
             Sql("DELETE FROM wsev.SUBSCRIPTIONS WHERE IDENTIFIER = 'bad'");
             SqlStorage.StoreToDatabase(rd, subscription, path);
+            // a publisher-tester subscription comes back with its NotifyTo and EndTo
+            Subscription tester = NewSubscription("http://127.0.0.1:1/tester", null);
+            tester.Delivery.DeliveryMode = "urn:minotia:wseventing:publisher-tester";
+            tester.EndTo = new EndpointAddress("http://127.0.0.1:1/end");
+            ResourceDescriptor testerRd = new ResourceDescriptor(tester.Manager.Identifier.Value, tester.Expires) { Topic = Topic.Value };
+            SqlStorage.StoreToDatabase(testerRd, tester, path);
             SqlStorage.GetStorageFromDatabase(path);
 
             HybridDictionary properties = new HybridDictionary { { "name", path }, { "topic", Topic.Value }, { "maxsubscriptions", "10" } };
@@ -77,6 +83,9 @@ namespace MinoTia.WSEventing.Tests
             Subscription loaded = adapter.Get<Subscription>(rd);
             Assert.Equal("//nsmgr:Id = 7", loaded.Filter.XPath);
             Assert.Equal("http://127.0.0.1:1/reload", loaded.Delivery.NotifyTo.Uri.OriginalString);
+            Subscription testerLoaded = adapter.Get<Subscription>(testerRd);
+            Assert.Equal("http://127.0.0.1:1/tester", testerLoaded.Delivery.NotifyTo.Uri.OriginalString);
+            Assert.Equal("http://127.0.0.1:1/end", testerLoaded.EndTo.Uri.OriginalString);
 
             subscription.Delivery.NotifyTo = new EndpointAddress("http://127.0.0.1:1/changed");
             rd.Expires = DateTime.Now.AddDays(2);
@@ -128,7 +137,7 @@ namespace MinoTia.WSEventing.Tests
             Subscription subscription = NewSubscription("http://127.0.0.1:1/custom", dialect);
             string id = subscription.Manager.Identifier.Value.ToString();
             Sql("INSERT INTO wsev.SUBSCRIPTIONS (IDENTIFIER, SUBSCRIPTION_MANAGER_ENDPOINT, DELIVERY_MODE, DELIVERY_TO, EXPIRES, FILTER_DIALECT) VALUES ('"
-                + id + "', 'http://127.0.0.1/manager', 'push', 'pull-name', '2100-01-01', '" + dialect + "');"
+                + id + "', 'http://127.0.0.1/manager', 'http://schemas.xmlsoap.org/ws/2004/08/eventing/DeliveryModes/Pull', 'pull-name', '2100-01-01', '" + dialect + "');"
                 + "INSERT INTO wsev.SUBSCRIPTION_FILTERS (IDENTIFIER, FILTER_VALUE, FILTER_ID) VALUES ('" + id + "', 'x', 901), ('" + id + "', 'y<&', 902);");
 
             IList<Subscription> found = SqlStorage.GetCustomFilterSubscriptions(dialect, new Dictionary<int, string> { { 901, "x" }, { 902, "y<&" } }, ConfigPath);
